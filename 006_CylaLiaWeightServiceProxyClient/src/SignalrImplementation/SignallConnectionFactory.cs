@@ -1,0 +1,29 @@
+using NLog;
+
+namespace CylaLia.WeightService.ProxyClient.SignalrImplementation;
+/// <summary>
+/// Picks the SignalR client for the configured implementation type.
+/// </summary>
+public class SignallConnectionFactory
+{
+    public static ISignalrConnectionManager Create(string configurationWebAddress, string HubName,SignarImplementationType signalrImplementationType)
+    {
+        // Only AspNetCore gets the Core client; every other value falls back to the classic
+        // ASP.NET client.
+        if (signalrImplementationType == SignarImplementationType.AspNetCore)
+            return CreateAspNetCoreSignalR(configurationWebAddress,HubName);
+        return CreateAspCoreSignalr(configurationWebAddress, HubName);
+    }
+    private static ISignalrConnectionManager CreateAspCoreSignalr(string configurationWebAddress, string HubName)
+    { 
+        OldSignalRManager manager = new OldSignalRManager(LogManager.GetLogger("SignalR"));
+        manager.Initialize(configurationWebAddress, HubName);
+        return manager;
+    }
+    private static ISignalrConnectionManager CreateAspNetCoreSignalR(string configurationWebAddress, string HubName)
+    {
+        NewSignalRManager manager = new NewSignalRManager(LogManager.GetLogger("SignalR"));
+        manager.Initialize(configurationWebAddress, HubName);
+        return manager;
+    }
+}

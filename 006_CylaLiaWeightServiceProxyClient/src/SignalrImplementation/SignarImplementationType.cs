@@ -1,0 +1,11 @@
+namespace CylaLia.WeightService.ProxyClient.SignalrImplementation
+{
+    /// <summary>
+    /// Selects which SignalR client library backs a connection.
+    /// </summary>
+    public enum SignarImplementationType
+    {
+        AspNetCore,
+        AspCore
+    }
+}

@@ -1,0 +1,86 @@
+using System;
+using System.Threading;
+using CylaLia.LabelPrintingProxy.WinService;
+
+namespace CylaLia.WeightService.ProxyClientService
+{
+    partial class Scheduler
+    {
+        /// <summary> 
+        /// Required designer variable.
+        /// </summary>
+        private System.ComponentModel.IContainer components = null;
+
+
+
+        /// <summary> 
+        /// Clean up any resources being used.
+        /// </summary>
+        /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        #region Component Designer generated code
+
+        /// <summary> 
+        /// Required method for Designer support - do not modify 
+        /// the contents of this method with the code editor.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            components = new System.ComponentModel.Container();
+            this.ServiceName = "Service1";
+        }
+
+        #endregion
+
+        private Thread checkingThread;
+        private Thread labelProxyThread { get; set; }
+        private Thread checkingThreadLabel;
+        private CylaLia.WeightService.ProxyClient.ProxyClient proxy;
+
+        protected override void OnStart(string[] args)
+        {
+            proxy = new CylaLia.WeightService.ProxyClient.ProxyClient();
+            proxy.Start().Wait();
+
+            LabelServiceExecution.GetInstance().RM = new CylaLia.LabelPrintingProxy.API.Managers.File_Manager.RequestManager(proxy.GetPrinterConfiguration());
+
+            labelProxyThread=new Thread(LabelServiceExecution.GetInstance().JustMock){Name="Service Executer"};
+            labelProxyThread.Start();
+
+            var twoHourTimer = new System.Timers.Timer() {
+                Interval = new TimeSpan(1, 0, 0).TotalMilliseconds
+            };
+
+            twoHourTimer.Elapsed += new System.Timers.ElapsedEventHandler(timer_Elapsed);
+            twoHourTimer.Start();
+        }
+
+        private void timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        {
+            CylaLia.LabelPrintingProxy.API.Managers.File_Manager.RequestManager.RemoveFilesOlderThanOneWeek();
+        }
+
+        protected override void OnStop()
+        {
+            try
+            {
+                proxy.CloseExistingConnectionToWeightScales();
+                checkingThread?.Abort();
+                LabelServiceExecution.GetInstance().StopServiceExecution();
+                labelProxyThread.Join();
+            }
+            catch (Exception ex)
+            {
+            }
+
+        }
+    }
+}
