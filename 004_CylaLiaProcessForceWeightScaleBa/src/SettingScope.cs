@@ -12,7 +12,22 @@ namespace CylaLia.ProcessForce.WeightScaleBase
         /// <summary>
         /// Ustawienia na poziomie komputera lub serwera.
         /// </summary>
-        Machine
-
+        Machine,
+        /// <summary>
+        /// Ustawienie wspólne dla wszystkich.
+        /// </summary>
+        Global,
+        /// <summary>
+        /// Ustawienie systemowe urządzenia.
+        /// </summary>
+        System,
+        /// <summary>
+        /// Ustawienie klienta.
+        /// </summary>
+        Client,
+        /// <summary>
+        /// Ustawienie pojedynczej wagi.
+        /// </summary>
+        WeightScale
     }
 }
