@@ -55,6 +55,7 @@ namespace AveryWeigh_Tronix
         private string buffor = "";
         private string diagnosticBuffor = "";
         private WeightEvArgs lastEvargs = null;
+        private object monoReadLoop = null;
         private string _Uom = "";
         public string Uom
         {
@@ -202,6 +203,22 @@ namespace AveryWeigh_Tronix
         protected override Result InternalConnect()
         {
             SerialPort.Open();
+            // Mono never raises DataReceived on Linux, so there a loop calls the handler while
+            // bytes are waiting. It ends when the port is closed or connected again.
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                var port = SerialPort;
+                var readLoop = monoReadLoop = new object();
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    while (port.IsOpen && readLoop == monoReadLoop)
+                    {
+                        if (port.BytesToRead > 0)
+                            SerialPortDataReaded(port, null);
+                        System.Threading.Thread.Sleep(100);
+                    }
+                });
+            }
             return new Result();
         }
 

@@ -1,5 +1,6 @@
 using CylaLia.LabelPrinting.API;
 using CylaLia.LabelPrinting.Core;
+using CylaLia.LabelPrintingProxy.Core.tools;
 using CylaLia.LabelPrinting.Drivers;
 using CylaLia.LabelPrintingProxy.API.Models;
 using NLog;

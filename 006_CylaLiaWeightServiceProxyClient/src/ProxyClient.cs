@@ -1,6 +1,7 @@
 using Cylalia.WeightScale;
 using CylaLia.LabelPrinting.API;
 using CylaLia.LabelPrinting.Core;
+using CylaLia.LabelPrintingProxy.Core.tools;
 using CylaLia.LabelPrinting.Drivers;
 using CylaLia.LabelPrintingProxy.API.Managers.File_Manager;
 using CylaLia.ProcessForce.WeightScaleBase;
@@ -158,6 +159,10 @@ namespace CylaLia.WeightService.ProxyClient
                 // Configuration is loaded first; if it fails, configuration stays null and the
                 // check further down stops the start.
                 LoadConfiguration();
+                Directory.CreateDirectory(ConfDirectoryPath);
+                _watcher = new FileSystemWatcher(ConfDirectoryPath, "Configuration.json");
+                _watcher.Changed += ConfigurationChanged;
+                _watcher.EnableRaisingEvents = true;
 
                 LoadLabelDriver();
                 // The hub type must be known before any connection is created, because both
@@ -268,7 +273,7 @@ namespace CylaLia.WeightService.ProxyClient
                 });
                 weightConnection.On("GetDevices", () =>
                 {
-                    OnGetDevices();
+                    weightConnection.Invoke("RegisterDevices", OnGetDevices());
                 });
                 weightConnection.On<string, Gateway.Plugin.Interfaces.Models.Weight.ControlInstructions>("SendControlInstruction", (scaleID, instruction) =>
                 {
@@ -359,11 +364,11 @@ namespace CylaLia.WeightService.ProxyClient
 
                 printingSignalrConnection.On("getDevices", () =>
                 {
-                    OnGetLabelDevices();
+                    printingSignalrConnection.Invoke("RegisterDevices", OnGetLabelDevices());
                 });
                 printingSignalrConnection.On("GetDevices", () =>
                 {
-                    OnGetLabelDevices();
+                    printingSignalrConnection.Invoke("RegisterDevices", OnGetLabelDevices());
                 });
 
                 printingSignalrConnection.Reconnected += async arg =>
@@ -517,9 +522,7 @@ namespace CylaLia.WeightService.ProxyClient
                             var response = client.GetAsync(uri).Result;
                             if (response.IsSuccessStatusCode)
                             {
-                                // The returned task is not awaited, so the file may still be being
-                                // written when this method returns.
-                                response.Content.ReadAsFileAsync(localFilePath, true);
+                                response.Content.ReadAsFileAsync(localFilePath, true).Wait();
                             }
                             else
                             {
@@ -694,8 +697,7 @@ namespace CylaLia.WeightService.ProxyClient
                     DeleteFileIfExists(downloadFilePath);
                     DownloadFiles(new List<string>() { fileName }, path, baseApiAddress);
 
-                    // Printing happens only when the file exists at this moment; because the
-                    // download write in DownloadFiles is not awaited, it may not be there yet.
+                    // Printing happens only when the download succeeded.
                     if (System.IO.File.Exists(downloadFilePath))
                     {
                         PrintPDF print = new PrintPDF();
@@ -728,6 +730,14 @@ namespace CylaLia.WeightService.ProxyClient
                     logger.Log(LogLevel.Warn, e.Message);
                 }
             }
+        }
+
+        /// <summary>
+        /// Initialises and connects again the scales that dropped, reconnects the silent ones.
+        /// </summary>
+        public void ConnectWeightScales()
+        {
+            weightManager?.ConnectWeightScales();
         }
 
         /// <summary>

@@ -7,6 +7,8 @@ using System.IO.Ports;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace Precisa
 {
@@ -19,6 +21,7 @@ namespace Precisa
         private string ThousendIndicator = "";
         private string _deviceID = "";
         private string buffor = "";
+        private object monoReadLoop = null;
         private string _Uom = "";
 
         public enum ReadModeEnum
@@ -281,6 +284,22 @@ namespace Precisa
         protected override Result InternalConnect()
         {
             SerialPort.Open();
+            // Mono never raises DataReceived on Linux, so there a loop calls the handler while
+            // bytes are waiting. It ends when the port is closed or connected again.
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                var port = SerialPort;
+                var readLoop = monoReadLoop = new object();
+                Task.Run(() =>
+                {
+                    while (port.IsOpen && readLoop == monoReadLoop)
+                    {
+                        if (port.BytesToRead > 0)
+                            SerialPortDataReaded(port, null);
+                        Thread.Sleep(100);
+                    }
+                });
+            }
             return new Result();
         }
 

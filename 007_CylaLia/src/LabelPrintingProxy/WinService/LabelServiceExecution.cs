@@ -1,6 +1,5 @@
 using CylaLia.LabelPrintingProxy.API.Managers.File_Manager;
 using CylaLia.LabelPrintingProxy.Core;
-using CylaLia.LabelPrintingProxy.Core.Entities;
 using CylaLia.LabelPrintingProxy.Core.tools;
 using NLog;
 using System;
@@ -46,6 +45,7 @@ namespace CylaLia.LabelPrintingProxy.WinService
         }
 
         Thread RequestCheckThread;
+        System.IO.FileSystemWatcher watcher;
         State currentState = State.Stopped;
 
         public LabelServiceExecution()
@@ -56,6 +56,8 @@ namespace CylaLia.LabelPrintingProxy.WinService
                 // A Thread can be started only once, so a second call to JustMock or
                 // StartServiceExecution throws.
                 this.RequestCheckThread = new Thread(new ThreadStart(ProcessCheckThread));
+                watcher = new System.IO.FileSystemWatcher(RequestManager.ConfDirectoryPathIN) { EnableRaisingEvents = true };
+                watcher.Created += OnChanged;
             }
             catch (Exception ex)
             {

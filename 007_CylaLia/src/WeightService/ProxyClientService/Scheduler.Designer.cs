@@ -50,6 +50,16 @@ namespace CylaLia.WeightService.ProxyClientService
             proxy = new CylaLia.WeightService.ProxyClient.ProxyClient();
             proxy.Start().Wait();
 
+            checkingThread = new Thread(() =>
+            {
+                while (true)
+                {
+                    Thread.Sleep(5000);
+                    proxy.ConnectWeightScales();
+                }
+            }) { IsBackground = true, Name = "Weight Scale Checker" };
+            checkingThread.Start();
+
             LabelServiceExecution.GetInstance().RM = new CylaLia.LabelPrintingProxy.API.Managers.File_Manager.RequestManager(proxy.GetPrinterConfiguration());
 
             labelProxyThread=new Thread(LabelServiceExecution.GetInstance().JustMock){Name="Service Executer"};

@@ -4,7 +4,6 @@ using CylaLia.LabelPrintingProxy.Core.tools;
 using NLog;
 using System.ServiceProcess;
 using CylaLia.LabelPrintingProxy.Core;
-using CylaLia.WeightService.ProxyClient.Shared;
 
 namespace CylaLia.WeightService.ProxyClientService
 {
