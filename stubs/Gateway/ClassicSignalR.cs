@@ -24,7 +24,7 @@ public class ClassicSignalR
 
     private class Connection
     {
-        public string Id, Token;
+        public string Id;             // also the connection token
         public List<string> Hubs = new List<string>();   // hub names as the client gave them
         public Channel<string> Queue = Channel.CreateUnbounded<string>();
         public long Cursor;
@@ -50,12 +50,17 @@ public class ClassicSignalR
                 var c = Create(Guid.NewGuid().ToString(), q);
                 await Json(ctx, new
                 {
-                    Url = "/signalr", ConnectionToken = c.Token, ConnectionId = c.Id,
+                    Url = "/signalr", ConnectionToken = c.Id, ConnectionId = c.Id,
                     KeepAliveTimeout = (double)KeepAliveSeconds, DisconnectTimeout = (double)DisconnectSeconds,
                     ConnectionTimeout = 110.0, TryWebSockets = false,
                     ProtocolVersion = (string)q["clientProtocol"] ?? "2.1",
                     TransportConnectTimeout = 5.0, LongPollDelay = 0.0,
                 });
+                return;
+            }
+            if (action == "ping")
+            {
+                await Json(ctx, new { Response = "pong" });
                 return;
             }
             string token = q["connectionToken"];
@@ -69,8 +74,7 @@ public class ClassicSignalR
             if (!connections.TryGetValue(token, out var conn))
             {
                 conn = Create(token, q);
-                foreach (var h in conn.Hubs)
-                    Out.Line($"{Hubs.Canonical(h) ?? h} connected classic {conn.Id} {transport}");
+                Connected(conn, transport);
             }
             conn.LastSeen = DateTime.UtcNow;
             switch (action)
@@ -85,15 +89,13 @@ public class ClassicSignalR
                     await LongPoll(ctx, conn);
                     break;
                 case "start":
-                    foreach (var h in conn.Hubs)
-                        Out.Line($"{Hubs.Canonical(h) ?? h} connected classic {conn.Id} {transport}");
+                    Connected(conn, transport);
                     await Json(ctx, new { Response = "started" });
                     break;
                 case "send":
-                    await ctx.Response.WriteAsync(await Invoke(ctx), ctx.RequestAborted);
-                    break;
-                case "ping":
-                    await Json(ctx, new { Response = "pong" });
+                    string reply = await Invoke(ctx);
+                    ctx.Response.ContentType = "application/json";
+                    await ctx.Response.WriteAsync(reply, ctx.RequestAborted);
                     break;
                 case "abort":
                     Remove(conn);
@@ -108,7 +110,7 @@ public class ClassicSignalR
     /// <summary>A connection to the hubs named in connectionData ([{"Name":"WeightHub"}]).</summary>
     private Connection Create(string token, IQueryCollection q)
     {
-        var c = new Connection { Id = token, Token = token };
+        var c = new Connection { Id = token };
         try
         {
             foreach (var h in JsonDocument.Parse((string)q["connectionData"] ?? "[]").RootElement.EnumerateArray())
@@ -220,9 +222,15 @@ public class ClassicSignalR
         return ctx.Response.WriteAsync(JsonSerializer.Serialize(value, Out.Json));
     }
 
+    private static void Connected(Connection c, string transport)
+    {
+        foreach (var h in c.Hubs)
+            Out.Line($"{Hubs.Canonical(h) ?? h} connected classic {c.Id} {transport}");
+    }
+
     private void Remove(Connection c)
     {
-        if (!connections.TryRemove(c.Token, out _))
+        if (!connections.TryRemove(c.Id, out _))
             return;
         c.Aborted.Cancel();
         foreach (var h in c.Hubs)
