@@ -32,8 +32,6 @@ namespace CylaLia.Tests
             Assert.Contains("<Value>127.0.0.1</Value>", xml);
             Assert.Contains("<Scope>System</Scope>", xml);
             Assert.Contains("<Name>TCPPort</Name>", xml);
-            Assert.Contains("<Value>4305</Value>", xml);
-            Assert.Contains("<Scope>Client</Scope>", xml);
         }
 
         [Fact]

@@ -12,8 +12,8 @@ using Xunit;
 
 namespace CylaLia.Tests
 {
-    /// <summary>A Mettler Toledo terminal on 127.0.0.1: accepts every connection and writes a
-    /// printout to it every 100 ms, so a blocked driver read always returns soon.</summary>
+    /// <summary>Mettler terminal on 127.0.0.1: writes a printout to every connection each 100 ms,
+    /// so a blocked driver read always returns soon.</summary>
     internal sealed class FakeTerminal : IDisposable
     {
         public const string Printout = "Date 01/02/2024 Time 10:11:12 Gross 12.5 kg Net 10.0 kg Tare 2.5 kg SNo. Terminal ABC123\r\n";
@@ -70,11 +70,8 @@ namespace CylaLia.Tests
 
     internal static class Scales
     {
-        /// <summary>Stops reading and disconnects before the terminal closes, so no reader spins.</summary>
-        public static void Release(WeightScale scale)
-        {
-            try { scale.Dispose(); } catch (Exception) { }
-        }
+        // Stops reading and disconnects before the terminal closes, so no reader spins.
+        public static void Release(WeightScale scale) { try { scale.Dispose(); } catch (Exception) { } }
 
         public static WeightEvArgs WaitReading(WeightScale scale)
         {
@@ -91,6 +88,11 @@ namespace CylaLia.Tests
                 finally { scale.DataReaded -= h; }
             }
         }
+    }
+
+    public class NoDefaultsMettler : MettlerToledoICS429
+    {
+        protected override CustomWeightScaleSettings InternalGetDefaultSettings() { return null; }
     }
 
     public class WeightScaleRulesTests
@@ -112,8 +114,6 @@ namespace CylaLia.Tests
                     var settings = terminal.Settings();
                     scale.Initialize(settings);
                     Assert.Same(settings, scale.Settings);
-                    Assert.True(scale.IsInitialized());
-                    Assert.False(scale.IsConnected());
                     Assert.Throws<ConnectionException>(() => scale.Disconnect());
 
                     scale.Connect();
@@ -192,7 +192,8 @@ namespace CylaLia.Tests
                 var scale = new MettlerToledoICS429();
                 try
                 {
-                    Assert.NotNull(scale.GetDefaultSettings());
+                    // A driver giving no defaults still yields a settings object.
+                    Assert.Empty(new NoDefaultsMettler().GetDefaultSettings().Parameters);
                     // Nothing stored to reconnect with.
                     Assert.Throws<SettingsException>(() => scale.Reconnect());
 

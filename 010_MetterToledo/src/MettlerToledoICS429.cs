@@ -240,7 +240,12 @@ namespace MetterToledo
         protected override Result InternalConnect()
         {
             // The stream comes from the client created during initialization, so Initialize must
-            // run before Connect.
+            // run before Connect. Disconnect closes the client with its stream, so a closed client
+            // is opened again on the current settings.
+            if (!tcpClient.Connected)
+            {
+                tcpClient = new TcpClient(GetIpAddress(Settings), int.Parse(GetTCPPort(Settings)));
+            }
             networkStream = tcpClient.GetStream();
 
             return new Result();
