@@ -160,7 +160,7 @@ namespace CylaLia.WeightService.ProxyClient
                 // check further down stops the start.
                 LoadConfiguration();
                 Directory.CreateDirectory(ConfDirectoryPath);
-                _watcher = new FileSystemWatcher(ConfDirectoryPath, "Configuration.json");
+                _watcher = new FileSystemWatcher(Path.GetFullPath(ConfDirectoryPath), "Configuration.json");
                 _watcher.Changed += ConfigurationChanged;
                 _watcher.EnableRaisingEvents = true;
 

@@ -20,6 +20,11 @@ public class OldSignalRManager : ISignalrConnectionManager
 
     private HubConnection hubConnection;
     private IHubProxy stockTickerHubProxy;
+    /// <summary>
+    /// The classic hub proxy matches event names ignoring case, so a name registered in a second
+    /// spelling would run its handler twice; only the first registration is kept.
+    /// </summary>
+    private readonly System.Collections.Generic.HashSet<string> subscribedEvents = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
     public event Func<Exception, Task> Closed;
     public event Func<string, Task> Reconnected;
@@ -100,22 +105,26 @@ public class OldSignalRManager : ISignalrConnectionManager
 
     public void On<T1, T2>(string eventName, Action<T1, T2> onData)
     {
+        if (!subscribedEvents.Add(eventName)) return;
         stockTickerHubProxy.On(eventName, onData);
     }
 
     public void On<T1>(string eventName, Action<T1> onData)
     {
+        if (!subscribedEvents.Add(eventName)) return;
         stockTickerHubProxy.On(eventName, onData);
     }
 
     public void On(string eventName, Action onData)
     {
+        if (!subscribedEvents.Add(eventName)) return;
         stockTickerHubProxy.On(eventName, onData);
 
     }
 
     public void On<T1, T2, T3>(string eventName, Action<T1, T2, T3> onData)
     {
+        if (!subscribedEvents.Add(eventName)) return;
         stockTickerHubProxy.On(eventName, onData);
     }
     public Task Invoke(string methodName, object arg1)
