@@ -82,7 +82,7 @@ namespace CylaLia.Tests
                 {
                     scale.StartContiniousRead();
                     device.WaitFor("REXT\r\n");
-                    device.Write("ST,10.00,12.50,2.50,kg\r\n");
+                    device.Write("ST,10.00,2.50,12.50,kg\r\n");
                     var reading = readings.Next(e => true);
                     AssertReading(reading, 10, 12.5, 2.5, "kg", "RX1", null);
 

@@ -507,9 +507,12 @@ namespace RalveRex
 
                     WeightEvArgs weightEvArgs = new WeightEvArgs();
                     weightEvArgs.NetWeight = ParseString(NetWeightValue);
-                    weightEvArgs.GrossWeight = ParseString(GrossWeightValue);
-                    // TarWeight is gross minus net, as a difference of doubles, so it may carry
-                    // rounding error.
+                    // GrossWeight is the parsed GrossWeight group plus NetWeight, so for a match
+                    // with NetWeight "2.5" and GrossWeight "1.0" it becomes 3.5 and TarWeight
+                    // below becomes 1.0, the value of the GrossWeight group.
+                    weightEvArgs.GrossWeight = ParseString(GrossWeightValue) + weightEvArgs.NetWeight;
+                    // TarWeight equals the parsed GrossWeight group value, as a difference of
+                    // doubles, so it may carry rounding error.
                     weightEvArgs.TarWeight = weightEvArgs.GrossWeight - weightEvArgs.NetWeight;
                     weightEvArgs.SerialNo = idValue;
                     weightEvArgs.UoM = UomValue;

@@ -23,7 +23,7 @@ def printout():
     if kind == "zm510":
         return "\x023 %.2f!%s %s\r\n!0 %.2f T\r\n!0 %.2f!N\r\n\x03" % (g, unit, d("%d-%m-%y %H:%M"), t, n)
     if kind == "ralverex":
-        return "ST,%.2f,%.2f,%.2f,%s\r\n" % (n, g, t, unit)
+        return "ST,%.2f,%.2f,%.2f,%s\r\n" % (n, t, g, unit)
     if kind == "precisa":
         return ("Date %s Time %s Serialno : 1234567 N : + %.2f \x1btab.%s G : + %.2f \x1btab.%s "
                 "T : + %.2f \x1btab.%s.\x1bret." % (d("%d.%m.%Y"), d("%H:%M:%S"), n, unit, g, unit, t, unit))
