@@ -59,7 +59,7 @@ namespace SAPbobsCOM
             var key = blobParams.BlobTableKeySegments.Find(s => s.Name == "DocCode");
             var path = Path.Combine(layoutDir, key.Value + ".rpt");
             if (blobParams.Table != "RDOC" || blobParams.Field != "Template" || !File.Exists(path))
-                throw new InvalidOperationException("No matching records found (ODBC -2028)");
+                throw new InvalidOperationException("No layout " + key.Value + " in " + layoutDir);
             return new Blob { Content = Convert.ToBase64String(File.ReadAllBytes(path)) };
         }
     }

@@ -17,14 +17,12 @@ namespace PDFDriver
 
         private List<IDriverProperty> driverSettings;
 
-        public string ShortDriverName { get; set; }
         public string DriverName { get; set; }
         public List<IDriverProperty> DriverSettings { get => driverSettings; set => driverSettings = value; }
 
         public PDFDriver()
         {
             logger.Trace("Init - PDF Driver");
-            ShortDriverName = "PDF";
             DriverName = "PDFDriver";
             DriverSettings = new List<IDriverProperty>();
 
