@@ -87,7 +87,7 @@ namespace CylaLia.Tests
                 Assert.True(WaitFor(() => File.Exists(Path.Combine(RequestManager.ConfDirectoryPathOUT, "r3_LBL1.rpt_2_Run.da1"))));
                 var jobs = Directory.GetFiles(jobsDir).OrderBy(f => f).Select(File.ReadAllText).ToList();
                 // Two labels, each printed twice, with the header's and its own line's parameters.
-                Assert.True(4 == jobs.Count, string.Join("\n----\n", jobs));
+                Assert.Equal(4, jobs.Count);
                 Assert.All(jobs, j => Assert.Contains("LABEL LAYOUT\nlogon=u@db;DATABASENAME=NDB1/SBO\nItem=Bolt\nLot=7\n", j));
                 Assert.Equal(2, jobs.Count(j => j.Contains("Weight=10.5")));
                 Assert.Equal(2, jobs.Count(j => j.Contains("Weight=11.0")));
