@@ -147,13 +147,19 @@ namespace CylaLia.Tests
             foreach (var dll in new[] { "AveryWeighTronix.dll", "RalveRex.dll", "MetterToledo.dll", "Precisa.dll" })
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dll), Path.Combine(lib, dll));
             Environment.CurrentDirectory = Dir;
-            Environment.SetEnvironmentVariable("CRYSTAL_PRINT_DIR", Path.Combine(Dir, "crystal"));
-            Environment.SetEnvironmentVariable("LP_PRINT_DIR", Path.Combine(Dir, "lp"));
+            UsePrinterStandIns(Dir);
+            Gateway = new GatewayStandIn(version);
+        }
+
+        /// <summary>Printed jobs go under dir: Crystal's into crystal/, lp's (first on PATH) into lp/.</summary>
+        public static void UsePrinterStandIns(string dir)
+        {
+            Environment.SetEnvironmentVariable("CRYSTAL_PRINT_DIR", Path.Combine(dir, "crystal"));
+            Environment.SetEnvironmentVariable("LP_PRINT_DIR", Path.Combine(dir, "lp"));
             var lpDir = Path.Combine(Root, "stubs", "lp");
             var path = Environment.GetEnvironmentVariable("PATH");
             if (!path.StartsWith(lpDir))
                 Environment.SetEnvironmentVariable("PATH", lpDir + Path.PathSeparator + path);
-            Gateway = new GatewayStandIn(version);
         }
 
         private static string FindRoot()

@@ -23,15 +23,7 @@ namespace CylaLia.Tests
         public LabelDriverTests()
         {
             pdfDir = Directory.CreateDirectory(Path.Combine(dir, "pdf")).FullName;
-            Environment.SetEnvironmentVariable("CRYSTAL_PRINT_DIR", Path.Combine(dir, "crystal"));
-            Environment.SetEnvironmentVariable("LP_PRINT_DIR", Path.Combine(dir, "lp"));
-            var root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(root.FullName, "stubs", "lp")))
-                root = root.Parent;
-            var lpDir = Path.Combine(root.FullName, "stubs", "lp");
-            var path = Environment.GetEnvironmentVariable("PATH");
-            if (!path.StartsWith(lpDir))
-                Environment.SetEnvironmentVariable("PATH", lpDir + Path.PathSeparator + path);
+            ProxySite.UsePrinterStandIns(dir);
         }
 
         public void Dispose()

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -40,7 +39,7 @@ namespace CylaLia.Tests
                 Directory.Delete(dir, true);
         }
 
-        internal static void WriteRequest(string requestId, string template, string printer, int copies, params string[] report)
+        private static void WriteRequest(string requestId, string template, string printer, int copies, params string[] report)
         {
             var rp = new RunParameters { RequestId = requestId, TemplateCode = template, PrinterCode = printer, NoOfCopies = copies, StringPar1 = "lot 42" };
             var xml = new System.Xml.Serialization.XmlSerializer(typeof(RunParameters));
@@ -51,14 +50,6 @@ namespace CylaLia.Tests
             File.WriteAllLines(name + "_Rep.dat", report.Take(1));
             if (report.Length > 1)
                 File.WriteAllLines(Path.Combine(RequestManager.ConfDirectoryPathIN, $"{requestId}_{DateTime.Now:hhmmssfff}_Run.da2"), report.Skip(1));
-        }
-
-        internal static bool WaitFor(Func<bool> condition)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!condition() && sw.Elapsed.TotalSeconds < 20)
-                Thread.Sleep(100);
-            return condition();
         }
 
         [Fact]
@@ -84,14 +75,14 @@ namespace CylaLia.Tests
                 WriteRequest("r3", "LBL1.rpt", "Labels", 2, "Item=Bolt;Lot=7", "Weight=10.5", "Weight=11.0");
 
                 var jobsDir = Path.Combine(dir, "LabelPrinter");
-                Assert.True(WaitFor(() => File.Exists(Path.Combine(RequestManager.ConfDirectoryPathOUT, "r3_LBL1.rpt_2_Run.da1"))));
+                Assert.True(ProxySite.WaitFor(() => File.Exists(Path.Combine(RequestManager.ConfDirectoryPathOUT, "r3_LBL1.rpt_2_Run.da1"))));
                 var jobs = Directory.GetFiles(jobsDir).OrderBy(f => f).Select(File.ReadAllText).ToList();
                 // Two labels, each printed twice, with the header's and its own line's parameters.
                 Assert.Equal(4, jobs.Count);
                 Assert.All(jobs, j => Assert.Contains("LABEL LAYOUT\nlogon=u@db;DATABASENAME=NDB1/SBO\nItem=Bolt\nLot=7\n", j));
                 Assert.Equal(2, jobs.Count(j => j.Contains("Weight=10.5")));
                 Assert.Equal(2, jobs.Count(j => j.Contains("Weight=11.0")));
-                Assert.True(WaitFor(() => Directory.GetFiles(RequestManager.ConfDirectoryPathIN).Length == 0));
+                Assert.True(ProxySite.WaitFor(() => Directory.GetFiles(RequestManager.ConfDirectoryPathIN).Length == 0));
                 Assert.False(File.Exists(Path.Combine(RequestManager.ConfDirectoryPathOUT, "r1_LBL1.rpt_1_Run.da1")));
                 Assert.False(File.Exists(Path.Combine(RequestManager.ConfDirectoryPathOUT, "r2_MISSING.rpt_1_Run.da1")));
             }
