@@ -127,8 +127,8 @@ namespace CylaLia.Tests
     }
 
     /// <summary>
-    /// Gateway and Mettler stand-ins, Configuration.json (the old one put back on Dispose), scale
-    /// drivers in WeightScaleLib of the current directory, Crystal/lp stand-in folders.
+    /// Gateway and Mettler stand-ins, Configuration.json (the old one, or no file and no folder, put back
+    /// on Dispose), scale drivers in WeightScaleLib of the current directory, Crystal/lp stand-in folders.
     /// </summary>
     internal sealed class ProxySite : IDisposable
     {
@@ -138,6 +138,7 @@ namespace CylaLia.Tests
         public readonly MettlerStandIn Scale = new MettlerStandIn();
         public readonly GatewayStandIn Gateway;
         private readonly string savedConfig = File.Exists(ConfigFile) ? File.ReadAllText(ConfigFile) : null;
+        private readonly bool configFolderMade = !Directory.Exists(Path.GetDirectoryName(ConfigFile));
         private readonly string cwd = Environment.CurrentDirectory;
         private readonly List<ProxyClient> clients = new List<ProxyClient>();
 
@@ -187,6 +188,7 @@ namespace CylaLia.Tests
         public void WriteConfig(string scaleName = "ICS429", string office = "Documents")
         {
             Func<string, string, string> p = (n, v) => $"{{\"Name\":\"{n}\",\"Value\":\"{v}\"}}";
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile));
             File.WriteAllText(ConfigFile, $@"{{""WebAddress"":""{Gateway.Url}"",
 ""weightScales"":[{{""ID"":""4"",""Name"":""{scaleName}"",""Localization"":""Hall"",""RangeFrom"":""0"",""RangeTo"":""150"",""parameters"":[{p("Driver", "Mettler Toledo ICS429")},{p("IPAddress", "127.0.0.1")},{p("TCPPort", Scale.Port.ToString())}]}}],
 ""Printers"":[{{""Name"":""Labels"",""Localization"":""Hall"",""parameters"":[{p("Driver", "CrystalDriver")},{p("PhysicalName", "LabelPrinter")},{p("SaveAsPdf", "0")},{p("Connection", "serverName=NDB1@db;databaseName=SBO;userName=u;password=p")}]}},
@@ -228,6 +230,7 @@ namespace CylaLia.Tests
             Scale.Dispose();
             if (savedConfig != null) File.WriteAllText(ConfigFile, savedConfig);
             else File.Delete(ConfigFile);
+            if (configFolderMade) Directory.Delete(Path.GetDirectoryName(ConfigFile), true);
             Environment.CurrentDirectory = cwd;
             try { Directory.Delete(Dir, true); } catch (Exception) { }
         }
