@@ -142,9 +142,14 @@ namespace CylaLia.Tests
                 site.WriteConfig("Scale B", "Office");
                 g.WaitLine("LabelHub.RegisterDevices", mark, "\"ID\":\"Office\"");
                 Assert.DoesNotContain("ICS429", WaitDevices(g, "\"Name\":\"Scale B\""));
-                mark = g.Mark;
-                g.Control("WeightHub", "GetWeight", "[\"4\"]");
-                g.WaitLine(Stable, mark, "\"NetWeight\":13,");
+                // One write can raise Changed twice, and a request taken by the scales that a later
+                // reload replaces is dropped with them, so the weight is asked for again.
+                Assert.True(ProxySite.WaitFor(() =>
+                {
+                    mark = g.Mark;
+                    g.Control("WeightHub", "GetWeight", "[\"4\"]");
+                    return ProxySite.WaitFor(() => g.Lines.Skip(mark).Any(l => l.StartsWith(Stable) && l.Contains("\"NetWeight\":13,")), 5);
+                }), "no stable weight after the reload:\n" + string.Join("\n", g.Lines));
             }
         }
 

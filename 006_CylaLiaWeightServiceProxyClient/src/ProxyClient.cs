@@ -737,7 +737,9 @@ namespace CylaLia.WeightService.ProxyClient
         /// </summary>
         public void ConnectWeightScales()
         {
-            weightManager?.ConnectWeightScales();
+            // A checker pass waits for a running configuration reload, which closes and replaces the scales.
+            lock (SyncObject)
+                weightManager?.ConnectWeightScales();
         }
 
         /// <summary>
@@ -905,10 +907,12 @@ namespace CylaLia.WeightService.ProxyClient
 
         /// <summary>
         /// Reload order is config, drivers, close old scales, then reinitialise scales on the new
-        /// config. A failure at any step is logged and skips the steps after it.
+        /// config. A failure at any step is logged and skips the steps after it. One write can raise
+        /// Changed twice, so reloads and checker passes run one at a time.
         /// </summary>
         private void ConfigurationChanged(object sender, FileSystemEventArgs e)
         {
+            lock (SyncObject)
             try
             {
                 logger.Log(LogLevel.Trace, "Configuration file changed");

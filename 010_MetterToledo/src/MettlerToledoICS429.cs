@@ -253,12 +253,12 @@ namespace MetterToledo
 
         protected override Result InternalDisconnect()
         {
+            // The flag is set first so the reader stops taking the lock after its current read.
             // Taking the same lock as the reader means the stream is never closed in the middle of
             // a parse.
+            Mode = ReadModeEnum.None;
             lock (_lock)
             {
-                Mode = ReadModeEnum.None;
-
                 networkStream?.Close();
                 networkStream?.Dispose();
                 networkStream = null;
