@@ -13,19 +13,17 @@ namespace CylaLia.Tests
     {
         private const string Stable = "WeightHub.SendStableWeight [\"4\",";
 
-        /// <summary>Asks for the weight hub's devices until the answer holds part.</summary>
-        private static string WaitDevices(GatewayStandIn g, string part)
+        /// <summary>Calls method on the weight hub again until a reply line that holds part comes.</summary>
+        private static string AskWeightHub(GatewayStandIn g, string method, string args, string reply, string part)
         {
             string line = null;
             ProxySite.WaitFor(() =>
             {
                 int m = g.Mark;
-                g.Control("WeightHub", "GetDevices", "[]");
-                ProxySite.WaitFor(() => g.Count("WeightHub.RegisterDevices", m) > 0, 5);
-                line = g.Lines.Skip(m).FirstOrDefault(l => l.StartsWith("WeightHub.RegisterDevices") && l.Contains(part));
-                return line != null;
+                g.Control("WeightHub", method, args);
+                return ProxySite.WaitFor(() => (line = g.Lines.Skip(m).FirstOrDefault(l => l.StartsWith(reply) && l.Contains(part))) != null, 5);
             });
-            Assert.True(line != null, $"GetDevices never listed {part}:\n{string.Join("\n", g.Lines)}");
+            Assert.True(line != null, $"{method} never answered {part}:\n{string.Join("\n", g.Lines)}");
             return line;
         }
 
@@ -59,7 +57,7 @@ namespace CylaLia.Tests
                 g.Control("WeightHub", "SendControlInstruction", "[\"4\",\"ZERO\"]");
                 Assert.True(ProxySite.WaitFor(() => site.Scale.Received == "T\r\nZ\r\n"), "terminal got: " + site.Scale.Received);
 
-                WaitDevices(g, "\"Name\":\"ICS429\"");
+                AskWeightHub(g, "GetDevices", "[]", "WeightHub.RegisterDevices", "\"Name\":\"ICS429\"");
             }
         }
 
@@ -141,15 +139,10 @@ namespace CylaLia.Tests
 
                 site.WriteConfig("Scale B", "Office");
                 g.WaitLine("LabelHub.RegisterDevices", mark, "\"ID\":\"Office\"");
-                Assert.DoesNotContain("ICS429", WaitDevices(g, "\"Name\":\"Scale B\""));
+                Assert.DoesNotContain("ICS429", AskWeightHub(g, "GetDevices", "[]", "WeightHub.RegisterDevices", "\"Name\":\"Scale B\""));
                 // One write can raise Changed twice, and a request taken by the scales that a later
                 // reload replaces is dropped with them, so the weight is asked for again.
-                Assert.True(ProxySite.WaitFor(() =>
-                {
-                    mark = g.Mark;
-                    g.Control("WeightHub", "GetWeight", "[\"4\"]");
-                    return ProxySite.WaitFor(() => g.Lines.Skip(mark).Any(l => l.StartsWith(Stable) && l.Contains("\"NetWeight\":13,")), 5);
-                }), "no stable weight after the reload:\n" + string.Join("\n", g.Lines));
+                AskWeightHub(g, "GetWeight", "[\"4\"]", Stable, "\"NetWeight\":13,");
             }
         }
 
