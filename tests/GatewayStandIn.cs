@@ -82,6 +82,8 @@ namespace CylaLia.Tests
         private readonly StringBuilder received = new StringBuilder();
         private volatile bool stopped;
         private int open;
+        /// <summary>While set, the connections stay open but nothing is written.</summary>
+        public volatile bool Silent;
 
         public MettlerStandIn()
         {
@@ -93,7 +95,7 @@ namespace CylaLia.Tests
                     var c = listener.AcceptTcpClient();
                     lock (clients) clients.Add(c);
                     Interlocked.Increment(ref open);
-                    Run(() => { for (var b = Encoding.ASCII.GetBytes(Printout); !stopped; Thread.Sleep(200)) c.GetStream().Write(b, 0, b.Length); });
+                    Run(() => { for (var b = Encoding.ASCII.GetBytes(Printout); !stopped; Thread.Sleep(200)) if (!Silent) c.GetStream().Write(b, 0, b.Length); });
                     Run(() =>
                     {
                         var buffer = new byte[256];

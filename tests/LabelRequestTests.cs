@@ -122,6 +122,8 @@ namespace CylaLia.Tests
             Assert.StartsWith("Exception\nMessage: outer\nStackTrace: \nInner Exception: inner\n", log.PrepareStatement(new Exception("outer", inner)).Replace(Environment.NewLine, "\n"));
             Assert.Equal("TitleMsg\nStack Trace: Line 12, a.cs, Run\n", log.PrepareTraceStatement("Msg", "Title", 12, "a.cs", "Run").Replace(Environment.NewLine, "\n"));
             Assert.Equal("Title\nStack Trace: No line, No file path, No member name\n", log.PrepareTraceStatement("", "Title", 0, null, null).Replace(Environment.NewLine, "\n"));
+            var logs = log.CreateFolder(Path.Combine(dir, "app"));
+            Assert.True(Directory.Exists(logs), logs);
 
             var memory = new MemoryTarget { Layout = "${message}" };
             var previous = LogManager.Configuration;

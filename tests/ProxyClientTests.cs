@@ -1,8 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
 using System.Threading;
+using System.Threading.Tasks;
 using CylaLia.LabelPrintingProxy.API.Managers.File_Manager;
+using CylaLia.WeightService.ProxyClient.Extensions;
 using Xunit;
 
 namespace CylaLia.Tests
@@ -58,6 +62,64 @@ namespace CylaLia.Tests
                 Assert.True(ProxySite.WaitFor(() => site.Scale.Received == "T\r\nZ\r\n"), "terminal got: " + site.Scale.Received);
 
                 AskWeightHub(g, "GetDevices", "[]", "WeightHub.RegisterDevices", "\"Name\":\"ICS429\"");
+            }
+        }
+
+        [Fact]
+        public void GetWeightOfASilentScaleEndsAndTheHubGoesOn()
+        {
+            using (var site = new ProxySite())
+            {
+                var g = site.Gateway;
+                site.WriteConfig();
+                site.StartClient();
+                g.WaitLine("WeightHub.RegisterDevices", 0, "\"Name\":\"ICS429\"");
+                site.Scale.Silent = true;
+                try
+                {
+                    Thread.Sleep(500);
+                    int mark = g.Mark;
+                    g.Control("WeightHub", "GetWeight", "[\"4\"]");
+                    // Hub calls run in turn: the request gives up after 10 s, then GetDevices is answered.
+                    g.Control("WeightHub", "GetDevices", "[]");
+                    g.WaitLine("WeightHub.RegisterDevices", mark);
+                    Assert.Equal(0, g.Count(Stable, mark));
+                }
+                finally
+                {
+                    site.Scale.Silent = false;
+                }
+                AskWeightHub(g, "GetWeight", "[\"4\"]", Stable, "\"NetWeight\":13,");
+            }
+        }
+
+        [Fact]
+        public void ReadAsFileAsyncFailsWhenTheCopyFails()
+        {
+            var file = Path.GetTempFileName();
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => new BrokenContent().ReadAsFileAsync(file, true).Wait());
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        /// <summary>A download whose connection is lost after the first byte.</summary>
+        private sealed class BrokenContent : HttpContent
+        {
+            protected override async Task SerializeToStreamAsync(Stream stream, TransportContext context)
+            {
+                await stream.WriteAsync(new byte[] { 37 }, 0, 1);
+                throw new IOException("connection lost");
+            }
+
+            protected override bool TryComputeLength(out long length)
+            {
+                length = -1;
+                return false;
             }
         }
 
@@ -143,6 +205,25 @@ namespace CylaLia.Tests
                 // One write can raise Changed twice, and a request taken by the scales that a later
                 // reload replaces is dropped with them, so the weight is asked for again.
                 AskWeightHub(g, "GetWeight", "[\"4\"]", Stable, "\"NetWeight\":13,");
+            }
+        }
+
+        [Fact]
+        public void ReloadConnectsTheWeightHubThatWasNotConnected()
+        {
+            using (var site = new ProxySite())
+            {
+                var g = site.Gateway;
+                var lib = Path.Combine(site.Dir, "WeightScaleLib");
+                Directory.Move(lib, lib + ".off");
+                site.WriteConfig();
+                site.StartClient();
+                g.WaitLine("LabelHub.RegisterDevices");
+                Assert.Equal(0, g.Count("WeightHub connected"));
+
+                Directory.Move(lib + ".off", lib);
+                site.WriteConfig("Scale B");
+                g.WaitLine("WeightHub.RegisterDevices", 0, "\"Name\":\"Scale B\"");
             }
         }
 

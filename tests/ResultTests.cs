@@ -1,6 +1,5 @@
 using CylaLia.ProcessForce.WeightScaleBase;
-using System.IO;
-using System.Xml.Serialization;
+using System.Linq;
 using Xunit;
 
 namespace CylaLia.Tests
@@ -21,7 +20,7 @@ namespace CylaLia.Tests
         }
 
         [Fact]
-        public void SerializeWritesEverySetting()
+        public void DeserializeReadsEverySettingSerializeWrites()
         {
             var settings = new CustomWeightScaleSettings();
             settings.Parameters.Add(new CustomWeightScaleSetting { Name = "IPAddress", Scope = SettingScope.System, Value = "127.0.0.1" });
@@ -32,23 +31,9 @@ namespace CylaLia.Tests
             Assert.Contains("<Value>127.0.0.1</Value>", xml);
             Assert.Contains("<Scope>System</Scope>", xml);
             Assert.Contains("<Name>TCPPort</Name>", xml);
-        }
 
-        [Fact]
-        public void DeserializeReadsOneSetting()
-        {
-            // Deserialize reads a single setting, not the list Serialize writes.
-            string xml;
-            using (var w = new StringWriter())
-            {
-                new XmlSerializer(typeof(CustomWeightScaleSetting)).Serialize(w,
-                    new CustomWeightScaleSetting { Name = "Port", Scope = SettingScope.Machine, Value = "COM4" });
-                xml = w.ToString();
-            }
-            var setting = CustomWeightScaleSettings.Deserialize(xml);
-            Assert.Equal("Port", setting.Name);
-            Assert.Equal(SettingScope.Machine, setting.Scope);
-            Assert.Equal("COM4", setting.Value);
+            var read = CustomWeightScaleSettings.Deserialize(xml);
+            Assert.Equal(new[] { "IPAddress=127.0.0.1 System", "TCPPort=4305 Client" }, read.Parameters.Select(p => $"{p.Name}={p.Value} {p.Scope}"));
         }
     }
 }

@@ -27,6 +27,8 @@ namespace CylaLia.Tests
             foreach (var dll in new[] { "AveryWeighTronix.dll", "RalveRex.dll", "MetterToledo.dll", "Precisa.dll" })
                 File.Copy(Path.Combine(output, dll), Path.Combine(lib, dll));
             File.WriteAllText(Path.Combine(lib, "Junk.dll"), "not an assembly");
+            // A plug-in with a scale class that cannot be created (AbstractScale).
+            File.Copy(Path.Combine(output, "CylaLia.Tests.dll"), Path.Combine(lib, "CylaLia.Tests.dll"));
             string cwd = Environment.CurrentDirectory;
             try
             {
@@ -41,6 +43,9 @@ namespace CylaLia.Tests
             }
         }
     }
+
+    /// <summary>A scale class without the info attribute, which discovery cannot create.</summary>
+    public abstract class AbstractScale : WeightScale { }
 
     /// <summary>The real Mettler driver under a second id, so two runnable scales can be chosen.</summary>
     [WeightScaleInfo("Second Mettler")]

@@ -61,6 +61,7 @@ namespace CylaLia.LabelPrintingProxy.Core
         {
             Error = true;
             ErrorMessage = errormessage;
+            RunParameters = rp;
         }
 
         public Result()

@@ -127,7 +127,7 @@ namespace CylaLia.LabelPrintingProxy.Core
         public string CreateFolder(string app)
         {
             //app = appdata
-            if(!Directory.Exists(Path.Combine(app, @"CylaLia\CT Label Printing\Logs")))
+            if(!Directory.Exists(Path.Combine(app, @"CylaLia\CT Label Proxy Printing\Logs")))
             {
                 // Each level is checked and created in turn, so a partly existing tree is
                 // completed.
@@ -140,8 +140,6 @@ namespace CylaLia.LabelPrintingProxy.Core
                 {
                     Directory.CreateDirectory(Path.Combine(Path.Combine(app, @"CylaLia"), "CT Label Proxy Printing"));
                 }
-                // This creates the "CT Label Proxy Printing" branch, while the check above and the
-                // returned path use "CT Label Printing".
                 if (!Directory.Exists(Path.Combine(Path.Combine(Path.Combine(app, @"CylaLia"), "CT Label Proxy Printing"), "Logs")))
                 {
                     Directory.CreateDirectory(Path.Combine(Path.Combine(Path.Combine(app, @"CylaLia"), "CT Label Proxy Printing"), "Logs"));
@@ -149,7 +147,7 @@ namespace CylaLia.LabelPrintingProxy.Core
 
             }
 
-            return Path.Combine(app, @"CylaLia\CT Label Printing\Logs");
+            return Path.Combine(app, @"CylaLia\CT Label Proxy Printing\Logs");
         }
 
         public string ReadException(string file)

@@ -51,12 +51,12 @@ namespace CylaLia.ProcessForce.WeightScaleBase
             }
         }
 
-        public static CustomWeightScaleSetting Deserialize(string xml)
+        public static CustomWeightScaleSettings Deserialize(string xml)
         {
-            XmlSerializer xmls = new XmlSerializer(typeof(CustomWeightScaleSetting));
+            XmlSerializer xmls = new XmlSerializer(typeof(List<CustomWeightScaleSetting>));
             using (TextReader textReader = new StringReader(xml))
             {
-                return (CustomWeightScaleSetting)xmls.Deserialize(textReader);
+                return new CustomWeightScaleSettings { Parameters = (List<CustomWeightScaleSetting>)xmls.Deserialize(textReader) };
             }
         }
     }

@@ -86,8 +86,10 @@ namespace Cylalia.WeightScale
             foreach (var item in pluginAssembly.GetTypes().Where(p => p.IsClass 
                                                                       && p.BaseType.IsEquivalentTo(typeof(WeightScale))))
             {                
-                // Initialize can return null, so the list may hold null entries.
-                result.Add(Initialize(item));
+                // Initialize gives null for a class it cannot create, which is left out.
+                var scale = Initialize(item);
+                if (scale != null)
+                    result.Add(scale);
             }
             return result;
         }

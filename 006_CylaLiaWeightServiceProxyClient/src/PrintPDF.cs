@@ -96,7 +96,7 @@ namespace CylaLia.WeightService.ProxyClient
                 info.CreateNoWindow = true;
                 info.WindowStyle = ProcessWindowStyle.Hidden;
 
-                Process p = new Process();
+                using Process p = new Process();
                 p.StartInfo = info;
                 p.Start();
 

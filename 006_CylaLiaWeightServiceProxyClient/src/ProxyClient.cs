@@ -107,10 +107,10 @@ namespace CylaLia.WeightService.ProxyClient
             logger.Log(LogLevel.Trace, "Start GetSignalRImplementationType " + configuration.WebAddress + "/api/About/Version");
 
             var httpClientHandler = new HttpClientHandler();
-            var httpClient = new HttpClient(httpClientHandler);
+            using var httpClient = new HttpClient(httpClientHandler);
             var request = new HttpRequestMessage(HttpMethod.Get, configuration.WebAddress + "/api/About/Version");
             request.Headers.Add("Accept", "application/json");
-            HttpResponseMessage response = await httpClient.SendAsync(request);
+            using HttpResponseMessage response = await httpClient.SendAsync(request);
 
             if (!response.IsSuccessStatusCode)
             {
@@ -125,7 +125,7 @@ namespace CylaLia.WeightService.ProxyClient
                 responseJson = responseJson.Replace("\"", "");
             }
             // A body with quotes stripped that still fails as a version is read as the older JSON
-            // shape; major 2 there maps to AspCore. Any other value falls through with a zero
+            // shape; major 2 there maps to AspCore. Any other value falls through with no
             // version, so it also ends as AspCore.
             if (!NuGet.Versioning.NuGetVersion.TryParse(responseJson, out var version))
             {
@@ -140,7 +140,7 @@ namespace CylaLia.WeightService.ProxyClient
             }
             // Major 3 and above selects the AspNetCore client; everything lower, including the
             // fallthrough with no parsed version, selects AspCore.
-            if (version.Major >= 3)
+            if (version?.Major >= 3)
             {
                 logger.Log(LogLevel.Trace, $"End GetSignalRImplementationType {SignarImplementationType.AspNetCore}");
                 return SignarImplementationType.AspNetCore;
@@ -413,9 +413,8 @@ namespace CylaLia.WeightService.ProxyClient
         }
 
         /// <summary>
-        /// Bounded retry for the print hub with a five second pause after each failure. The counter
-        /// goes up twice per pass (in the log message and again at the end), so the loop runs at
-        /// most three times, with i at 0, 2 and 4.
+        /// Bounded retry for the print hub with a five second pause after each failure, at most
+        /// five times.
         /// </summary>
         private async Task InitFirstConnection()
         {
@@ -423,7 +422,7 @@ namespace CylaLia.WeightService.ProxyClient
             int i = 0;
             while (!connected && i < 5)
             {
-                logger.Log(LogLevel.Info, $"Starting connection to Print Hub {i++}");
+                logger.Log(LogLevel.Info, $"Starting connection to Print Hub {i}");
                 Console.WriteLine("TryRestart ConnectToSignalRServerLabel");
                 connected = await ConnectToSignalRServerLabel();
                 if (!connected)
@@ -533,6 +532,8 @@ namespace CylaLia.WeightService.ProxyClient
                     catch (Exception ex)
                     {
                         logger.Log(LogLevel.Error, $"DownloadFiles Error {ex.Message} \n{ex.StackTrace}\nurl:{uri}\nlocalfile:{localFilePath}");
+                        // A partly written file is not left to be printed or used as a template.
+                        DeleteFileIfExists(localFilePath);
                     }
                 });
             }
@@ -922,9 +923,9 @@ namespace CylaLia.WeightService.ProxyClient
                 weightManager.Initialize(configuration.weightScales, driverList);
                 if (weightManager.weightScales.Count > 0)
                 {
-                    // Connects to the weight hub only while no print connection exists. The
+                    // Connects to the weight hub only while no weight connection exists. The
                     // returned task is not awaited, so errors from it are not seen here.
-                    if (printingSignalrConnection == null)
+                    if (weightConnection == null)
                         ConnectToWeightHub();
                 }
 

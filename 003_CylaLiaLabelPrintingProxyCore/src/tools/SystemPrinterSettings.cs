@@ -21,8 +21,8 @@ namespace CylaLia.LabelPrintingProxy.Core.tools
 
             oSelectQuery.QueryString = "SELECT * FROM Win32_Printer";
 
-            ManagementObjectSearcher oObjectSearcher = new ManagementObjectSearcher(oManagementScope, oSelectQuery);
-            ManagementObjectCollection oObjectCollection = oObjectSearcher.Get();
+            using ManagementObjectSearcher oObjectSearcher = new ManagementObjectSearcher(oManagementScope, oSelectQuery);
+            using ManagementObjectCollection oObjectCollection = oObjectSearcher.Get();
 
             foreach (ManagementObject oItem in oObjectCollection)
             {

@@ -111,13 +111,9 @@ public class WeightManager
                     ProxyClient.logger.Error(e, e.Message);
                     continue;
                 }
-                finally
-                {
-                    // Runs after every scale, so the flag is cleared after the first scale is
-                    // checked, not at the end of the pass.
-                    IsConnectingToWeightScales = false;
-                }
             }
+            // Cleared once every scale of the pass has been checked.
+            IsConnectingToWeightScales = false;
         }
     }
 }

@@ -208,7 +208,7 @@ namespace CylaLia.WeightService.ProxyClient.Models
         {
             QueueElem elem = new QueueElem();
             bool succes = false;
-            while (status == Status.StabileWeightRead && !succes && queueElemID != elem.ID)
+            while (status == Status.StabileWeightRead && queueElemID != elem?.ID)
             {
                 succes = requestQueue.TryPeek(out elem);
             }
@@ -216,8 +216,6 @@ namespace CylaLia.WeightService.ProxyClient.Models
             {
                 device.StartContiniousRead();
             }
-            // After a stable read finishes, GetStabileWeight restores the status it saved, so a
-            // change here can be overwritten.
             status = Status.ContinuedRead;
             // Removes the head element, which is not checked to be this caller's.
             requestQueue.TryDequeue(out elem);
@@ -227,7 +225,7 @@ namespace CylaLia.WeightService.ProxyClient.Models
         {
             QueueElem elem = new QueueElem();
             bool succes = false;
-            while (status == Status.StabileWeightRead && !succes && queueElemID != elem.ID)
+            while (status == Status.StabileWeightRead && queueElemID != elem?.ID)
             {
                 succes = requestQueue.TryPeek(out elem);
             }
@@ -244,7 +242,7 @@ namespace CylaLia.WeightService.ProxyClient.Models
         {
             QueueElem elem = new QueueElem();
             bool succes = false;
-            while (status == Status.StabileWeightRead && !succes && queueElemID != elem.ID)
+            while (status == Status.StabileWeightRead && queueElemID != elem?.ID)
             {
                 succes = requestQueue.TryPeek(out elem);
             }
@@ -285,21 +283,22 @@ namespace CylaLia.WeightService.ProxyClient.Models
             }
             else if (status == Status.StabileWeightRead)
             {
-                stabileWeightResult.Add(arg);
+                lock (stabileWeightResult)
+                    stabileWeightResult.Add(arg);
                 ProxyClient.logger.Log(LogLevel.Trace, $"Add to stabileWeightResult {ID} {Name} :{arg.NetWeight}");
             }
             ProxyClient.logger.Log(LogLevel.Trace, $"End OnScaleDataReaded {ID} {Name} :{arg.NetWeight}");
         }
 
         /// <summary>
-        /// Switches to stable mode, blocks until at least one reading has been buffered, then
-        /// returns the average and restores the previous status.
+        /// Switches to stable mode, blocks until at least one reading has been buffered (10 s at
+        /// most), then returns the average and restores the previous status.
         /// </summary>
         public async Task<WeightMeasurement> GetStabileWeight(string queueElemID)
         {
             QueueElem elem = new QueueElem();
             bool succes = false;
-            while (status == Status.StabileWeightRead && !succes && queueElemID != elem.ID)
+            while (status == Status.StabileWeightRead && queueElemID != elem?.ID)
             {
                 succes = requestQueue.TryPeek(out elem);
             }
@@ -312,24 +311,36 @@ namespace CylaLia.WeightService.ProxyClient.Models
             device.ChangeToGetStabileWeigth();
 
             ProxyClient.logger.Log(LogLevel.Trace, "Wait for stabile weight");
-            // Polls every 100 ms with no timeout, blocking the thread until the device sends a
-            // reading.
+            // Polls every 100 ms, blocking the thread until the device sends a reading. A scale
+            // silent for more than 10 seconds counts as dropped, as in WeightManager's check: the
+            // request ends with a TimeoutException and the scale goes back to its status.
+            var waitUntil = DateTime.Now.AddSeconds(10);
             while (stabileWeightResult.Count < 1)
             {
+                if (DateTime.Now > waitUntil)
+                {
+                    status = memstatus;
+                    requestQueue.TryDequeue(out elem);
+                    throw new TimeoutException($"No reading from scale {ID} {Name}");
+                }
                 Thread.Sleep(100);
             }
             ProxyClient.logger.Log(LogLevel.Trace, "End wait for stabile weight");
             WeightMeasurement ret = new WeightMeasurement();
-            // Serial number, unit and time come from the first reading; the weights are averaged
-            // over all buffered readings.
-            ret.SerialNo = stabileWeightResult[0].SerialNo;
-            ret.UoM = stabileWeightResult[0].UoM;
-            ret.TimeSignature = stabileWeightResult[0].TimeSignature;
-            // For example net readings 10.0 and 10.2 give 10.1.
-            ret.GrossWeight = (float)stabileWeightResult.Average(p => p.GrossWeight);
-            ret.NetWeight = (float)stabileWeightResult.Average(p => p.NetWeight);
-            ret.TarWeight = (float)stabileWeightResult.Average(p => p.TarWeight);
-            stabileWeightResult.Clear();
+            // Readings from the device thread are added under the same lock.
+            lock (stabileWeightResult)
+            {
+                // Serial number, unit and time come from the first reading; the weights are
+                // averaged over all buffered readings.
+                ret.SerialNo = stabileWeightResult[0].SerialNo;
+                ret.UoM = stabileWeightResult[0].UoM;
+                ret.TimeSignature = stabileWeightResult[0].TimeSignature;
+                // For example net readings 10.0 and 10.2 give 10.1.
+                ret.GrossWeight = (float)stabileWeightResult.Average(p => p.GrossWeight);
+                ret.NetWeight = (float)stabileWeightResult.Average(p => p.NetWeight);
+                ret.TarWeight = (float)stabileWeightResult.Average(p => p.TarWeight);
+                stabileWeightResult.Clear();
+            }
             status = memstatus;
             requestQueue.TryDequeue(out elem);
             return ret;
@@ -339,7 +350,7 @@ namespace CylaLia.WeightService.ProxyClient.Models
         {
             QueueElem elem = new QueueElem();
             bool succes = false;
-            while (status == Status.StabileWeightRead && !succes && queueElemID != elem.ID)
+            while (status == Status.StabileWeightRead && queueElemID != elem?.ID)
             {
                 succes = requestQueue.TryPeek(out elem);
             }

@@ -161,14 +161,21 @@ public class OldSignalRManager : ISignalrConnectionManager
 
     /// <summary>
     /// Loops until ApplicationClosed is set, calling Start every 6 seconds; Thread.Sleep blocks the
-    /// calling thread during each wait.
+    /// calling thread during each wait. A failed Start is logged and tried again.
     /// </summary>
     public async Task RestartConnection()
     {
         restarting = true;
         while (!ApplicationClosed)
         {
-            await Start();
+            try
+            {
+                await Start();
+            }
+            catch (Exception e)
+            {
+                _logger.Log(LogLevel.Error, $"RestartConnection Error {e.Message} \n{e.StackTrace}");
+            }
             Thread.Sleep(6000);
         }
     }

@@ -9,8 +9,8 @@ namespace WeightScaleConfigurationManager.Models
         public ObservableCollection<PrinterSetting> parameters { get; set; }
     }
     /// <summary>
-    /// The setter discards the result of its Name comparison, so assigning Value only stores it;
-    /// Name must be set first or the setter throws.
+    /// The setter discards the result of its Name comparison, so assigning Value only stores it,
+    /// whether Name is set before or after.
     /// </summary>
     public class PrinterSetting
     {
@@ -25,7 +25,7 @@ namespace WeightScaleConfigurationManager.Models
             set
             {
                 _value = value;
-                Name.Equals("Driver", StringComparison.CurrentCultureIgnoreCase);
+                Name?.Equals("Driver", StringComparison.CurrentCultureIgnoreCase);
             }
         }
     }
