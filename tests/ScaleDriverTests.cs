@@ -91,6 +91,14 @@ namespace CylaLia.Tests
                     scale.ChangeToGetStabileWeigth();
                     Assert.Same(reading, readings.Next(e => true));
 
+                    // The port closed under the poll ends it, so reading can be started again.
+                    scale.Disconnect();
+                    Until(() => scale.Mode == ZM5DFWATEX2GDIO10.ReadModeEnum.None, "the poll to end");
+                    scale.Connect();
+                    scale.StartContiniousRead();
+                    device.Write("ST,11.00,2.50,13.50,kg\r\n");
+                    Assert.Equal(11, readings.Next(e => true).NetWeight);
+
                     scale.SetDiagnosticMode(true);
                     device.Write("no weight\r\n");
                     readings.Next(e => e.SerialNo == "noweight" && e.NetWeight == 0);
@@ -128,6 +136,21 @@ namespace CylaLia.Tests
                         write("Date 05/03/2021\r\nTime 14:07:09\r\nGross     12.50 kg\r\nNet       10.00 kg\r\n" +
                               "Tare       2.50 kg\r\nSNo. Terminal 4711\r\n");
                         AssertReading(readings.Next(e => true), 10, 12.5, 2.5, "kg", "4711", new DateTime(2021, 3, 5, 14, 7, 9));
+                        // A report cut in its serial, with the start of the next one behind it, and
+                        // one-digit date and time fields.
+                        write("Date 5/3/2021 Time 9:7:9 Gross 12.50 kg Net 10.00 kg Tare 2.50 kg SNo. Terminal 47");
+                        Thread.Sleep(300);
+                        write("11\r\nDate 06/03/2021 Time 1");
+                        Thread.Sleep(300);
+                        write("4:07:09 Gross 13.50 kg Net 11.00 kg Tare 2.50 kg SNo. Terminal 4712\r\n");
+                        AssertReading(readings.Next(e => true), 10, 12.5, 2.5, "kg", "4711", new DateTime(2021, 3, 5, 9, 7, 9));
+                        AssertReading(readings.Next(e => true), 11, 13.5, 2.5, "kg", "4712", new DateTime(2021, 3, 6, 14, 7, 9));
+                        // A date that does not parse stops the reader, which can be started again.
+                        write("Date 31/13/2021 Time 14:07:09 Gross 1 kg Net 1 kg Tare 0 kg SNo. Terminal 4711\r\n");
+                        Until(() => !scale.IsContiniousReadEnabled(), "reading to stop");
+                        scale.StartContiniousRead();
+                        write(FakeTerminal.Printout);
+                        Assert.Equal("ABC123", readings.Next(e => true).SerialNo);
 
                         scale.Tare();
                         Assert.Equal("T", commands.ReadLine());
@@ -137,10 +160,17 @@ namespace CylaLia.Tests
                         scale.SetDiagnosticMode(true);
                         write("no weight\r\n");
                         readings.Next(e => e.SerialNo == "no weight\r\n" && e.NetWeight == 0);
+
+                        // Disconnect does not wait for the silent terminal.
+                        Assert.True(System.Threading.Tasks.Task.Run(() => scale.Disconnect()).Wait(10000), "Disconnect waited for the terminal");
+                        // A terminal that closes the connection leaves the scale disconnected.
+                        scale.Connect();
+                        scale.StartContiniousRead();
+                        listener.AcceptTcpClient().Close();
+                        Until(() => !scale.IsConnected(), "the scale to disconnect");
                     }
                     finally
                     {
-                        // The reader holds its lock in a blocking read; ending the connection lets Disconnect in.
                         terminal.Close();
                         scale.Dispose();
                     }
@@ -168,6 +198,9 @@ namespace CylaLia.Tests
                     device.Write("Date 05.03.2021 Time 14:07:09 Serialno : 1234567 N : + 10.00 \x1btab.kg " +
                                  "G : + 12.50 \x1btab.kg T : + 2.50 \x1btab.kg.\x1bret.");
                     AssertReading(readings.Next(e => true), 10, 12.5, 2.5, "kg", "1234567", new DateTime(2021, 3, 5, 14, 7, 9));
+                    device.Write("Date 05.03.2021 Time 14:07:10 Serialno : 1234567 N : - 2.50 \x1btab.kg " +
+                                 "G : + 0.00 \x1btab.kg T : + 2.50 \x1btab.kg.\x1bret.");
+                    AssertReading(readings.Next(e => true), -2.5, 0, 2.5, "kg", "1234567", new DateTime(2021, 3, 5, 14, 7, 10));
 
                     scale.Tare();
                     device.WaitFor("T\r\n");

@@ -59,7 +59,7 @@ namespace CylaLia.Tests
                     Assert.Contains("Weight=10.5", job);
                     Assert.True(ProxySite.WaitFor(() => Directory.GetFiles(RequestManager.ConfDirectoryPathIN, id + "_*").Length == 0), "request left in IN");
 
-                    // A dropped scale (silent for more than 10 s) is reconnected by the checking thread.
+                    // A dropped scale is reconnected by the checking thread.
                     int connections = site.Scale.Connections;
                     site.Scale.Drop();
                     Assert.True(ProxySite.WaitFor(() => site.Scale.Connections > connections, 30), "dropped scale not reconnected");

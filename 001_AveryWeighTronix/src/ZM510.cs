@@ -539,7 +539,7 @@ namespace AveryWeigh_Tronix
                     {
                         NetWeight = ParseString(netWeight),
                         TarWeight = ParseString(tare),
-                        GrossWeight = ParseString(netWeight) + ParseString(tare),
+                        GrossWeight = ParseString(grossWeight),
                         SerialNo = serialNo,
                         UoM = UOM,
                         TimeSignature = time
@@ -590,12 +590,14 @@ namespace AveryWeigh_Tronix
 
                 // Any parse failure, such as a number Double.Parse rejects, is reported as a
                 // reading with net weight 543210 and the exception text in SerialNo. Listeners
-                // have to recognise that pair as an error. The buffer is not cleared here.
+                // have to recognise that pair as an error. The printout is dropped from the
+                // buffer, so it is reported once.
                 var args = new WeightEvArgs()
                 {
                     NetWeight = 543210,
                     SerialNo = ex.Message
                 };
+                buffor = "";
                 DataReaded?.Invoke(this, args);
             }
         }

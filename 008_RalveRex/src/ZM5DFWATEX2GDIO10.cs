@@ -32,6 +32,7 @@ namespace RalveRex
         private Regex RegexEngine;
         private Regex RegexWeightEngine;
         private WeightEvArgs lastEvargs = null;
+        private object readLoop = null;
         public enum ReadModeEnum
         {
             Continous,
@@ -404,11 +405,13 @@ namespace RalveRex
         {
             Mode = ReadModeEnum.Continous;
 
+            var loop = readLoop = new object();
             var t = Task.Run(() =>
             {
-                // The loop runs on a pool thread until Mode leaves Continous; the check comes once
-                // per pass, so after a stop one more write and read may still happen.
-                while (Mode == ReadModeEnum.Continous)
+                // The loop runs on a pool thread until Mode leaves Continous or a later start
+                // replaces it; the check comes once per pass, so after a stop one more write and
+                // read may still happen.
+                while (Mode == ReadModeEnum.Continous && loop == readLoop)
                 {
                     // Each pass sends the request and reads at once, so the reply usually arrives
                     // on a later pass and is joined to it through the buffer.
@@ -462,6 +465,16 @@ namespace RalveRex
                     Thread.Sleep(1000);
                 }
             });
+            // A port that fails under the loop, closed or gone, ends it, and reading counts as
+            // stopped, so it can be started again. A failure other than a port closed by
+            // Disconnect is logged.
+            t.ContinueWith(failed =>
+            {
+                if (SerialPort?.IsOpen == true)
+                    logger.Error(failed.Exception.InnerException, failed.Exception.InnerException.Message);
+                if (loop == readLoop)
+                    Mode = ReadModeEnum.None;
+            }, TaskContinuationOptions.OnlyOnFaulted);
 
             return new Result();
         }
@@ -546,10 +559,11 @@ namespace RalveRex
             {
                 // On a parse failure the exception text travels in SerialNo and NetWeight is set
                 // to 543210, which receivers can test for; GrossWeight and TarWeight keep their
-                // defaults.
+                // defaults. The frame is dropped from the buffer, so it is reported once.
                 WeightEvArgs weightEvArgs = new WeightEvArgs();
                 weightEvArgs.NetWeight = 543210;
                 weightEvArgs.SerialNo = ex.Message;
+                buffor = "";
 
                 DataReaded?.Invoke(this, weightEvArgs);
             }

@@ -12,9 +12,9 @@ namespace CrystalDriver
             string[] parametersArray = values.Split(splitCharacter, StringSplitOptions.RemoveEmptyEntries);
             foreach (string entry in parametersArray)
             {
-                string[] keyValue = entry.Split('=');
+                string[] keyValue = entry.Split(new[] { '=' }, 2);
                 // Duplicate keys throw ArgumentException; an entry without '=' throws
-                // IndexOutOfRange; text after a second '=' is dropped.
+                // IndexOutOfRange; a value keeps any further '='.
                 parameters.Add(keyValue[0], keyValue[1]);
             }
             return parameters;

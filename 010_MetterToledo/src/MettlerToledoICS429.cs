@@ -48,9 +48,9 @@ namespace MetterToledo
         /// <summary>
         /// Each weight allows up to six digits before and one to six after an optional point. The
         /// unit is one or two letters, and the serial runs on to the first character that is not
-        /// alphanumeric.
+        /// alphanumeric, which must have arrived, so a report cut in its serial waits for the rest.
         /// </summary>
-        private string mainPattern = @"Date\s*(?<DATE>[0-9]{1,2}/[0-9]{1,2}/[0-9]{4})\s*Time\s*(?<TIME>[0-9]{1,2}:[0-9]{1,2}:[0-9]{1,2})\s*Gross\s*(?<GROSS>[0-9]{0,6}\.*[0-9]{1,6})\s*(?<Uom>[a-zA-Z]{1,2})\s*Net\s*(?<NET>[0-9]{0,6}\.*[0-9]{1,6})\s*[a-zA-Z]{1,2}\s*Tare\s*(?<TARE>[0-9]{0,6}\.*[0-9]{1,6})\s*[a-zA-Z]{1,2}\s*SNo. Terminal\s*(?<SERIAL>[a-zA-Z0-9]*)";
+        private string mainPattern = @"Date\s*(?<DATE>[0-9]{1,2}/[0-9]{1,2}/[0-9]{4})\s*Time\s*(?<TIME>[0-9]{1,2}:[0-9]{1,2}:[0-9]{1,2})\s*Gross\s*(?<GROSS>[0-9]{0,6}\.*[0-9]{1,6})\s*(?<Uom>[a-zA-Z]{1,2})\s*Net\s*(?<NET>[0-9]{0,6}\.*[0-9]{1,6})\s*[a-zA-Z]{1,2}\s*Tare\s*(?<TARE>[0-9]{0,6}\.*[0-9]{1,6})\s*[a-zA-Z]{1,2}\s*SNo. Terminal\s*(?<SERIAL>[a-zA-Z0-9]+)(?=[^a-zA-Z0-9])";
         private string settingsPattern = "";
         public byte[] TareCommand
         {
@@ -135,9 +135,9 @@ namespace MetterToledo
             Match match = RegexEngine.Match(data);
             if (match.Success)
             {
-                // The accumulated text is emptied once a report matches, so the next read starts a
-                // fresh report instead of matching the same one again.
-                weightOutput = "";
+                // The matched report is taken off the accumulated text, so the next read does not
+                // match it again, and what follows it is kept as the start of the next report.
+                weightOutput = data.Substring(match.Index + match.Length);
                 string SerialNo = match.Groups["SERIAL"].Value;
                 string strNet = match.Groups["NET"].Value;
                 string strUom = match.Groups["Uom"].Value;
@@ -149,8 +149,9 @@ namespace MetterToledo
 
                 // The date and time groups are joined with one space so that a single exact
                 // pattern covers both, parsed with the invariant culture so the host machine's
-                // regional settings do not change the result.
-                DateTime d = DateTime.ParseExact(strDate + " " + strTime, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+                // regional settings do not change the result. Like the regular expression, the
+                // pattern takes one or two digits for the day, month, hour, minute and second.
+                DateTime d = DateTime.ParseExact(strDate + " " + strTime, "d/M/yyyy H:m:s", CultureInfo.InvariantCulture);
 
 
 
@@ -253,13 +254,14 @@ namespace MetterToledo
 
         protected override Result InternalDisconnect()
         {
-            // The flag is set first so the reader stops taking the lock after its current read.
-            // Taking the same lock as the reader means the stream is never closed in the middle of
-            // a parse.
+            // The flag is set first so the reader stops taking the lock after its current read, and
+            // the stream is closed before the lock is taken, so a read waiting on a silent terminal
+            // returns at once. Taking the same lock as the reader means the stream is never
+            // dropped in the middle of a parse.
             Mode = ReadModeEnum.None;
+            networkStream?.Close();
             lock (_lock)
             {
-                networkStream?.Close();
                 networkStream?.Dispose();
                 networkStream = null;
             }
@@ -269,6 +271,9 @@ namespace MetterToledo
         protected override Result InternalDispose()
         {
             networkStream?.Dispose();
+            // The client opened by Initialize is closed too, also when it never got connected.
+            tcpClient?.Close();
+            tcpClient = null;
             return new Result();
         }
 
@@ -342,8 +347,8 @@ namespace MetterToledo
         {
             try
             {
-                // The loop runs until Mode becomes None. Stop and disconnect only set the flag, so
-                // the loop ends after the current blocking read returns.
+                // The loop runs until Mode becomes None. Stop only sets the flag, so the loop ends
+                // after the current blocking read returns.
                 while (Mode != ReadModeEnum.None)
                 {
                     lock (_lock)
@@ -351,9 +356,15 @@ namespace MetterToledo
                         if (networkStream != null)
                         {
                             // Read blocks until the terminal sends data. The lock is held during
-                            // the wait, so disconnect waits for this read to return before it
-                            // closes the stream.
+                            // the wait; disconnect closes the stream first, which ends the read.
                             int n = networkStream.Read(buffer, 0, buffer.Length);
+                            // Nothing read means the terminal closed the connection: the scale is
+                            // disconnected, so the checker connects it again.
+                            if (n == 0)
+                            {
+                                InternalDisconnect();
+                                break;
+                            }
                             networkStream.Flush();
                             string ret = Encoding.UTF8.GetString(buffer, 0, n);
                             if (!IsDiagnosticMode)
@@ -379,8 +390,15 @@ namespace MetterToledo
 
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // A failure other than the disconnect that ended the read stops the reader, so
+                // reading counts as stopped and can be started again.
+                if (Mode != ReadModeEnum.None)
+                {
+                    logger.Error(ex, ex.Message);
+                    Mode = ReadModeEnum.None;
+                }
                 throw;
             }
         }

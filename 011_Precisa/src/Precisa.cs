@@ -40,8 +40,8 @@ namespace Precisa
             get { return _deviceID; }
         }
 
-        private string mainPattern = @"Date\s*(?<DATE>[0-9]{1,2}.[0-9]{1,2}.[0-9]{4}) *Time\s*(?<TIME>[0-9]{1,2}:[0-9]{1,2}:[0-9]{1,2}).*Serialno\s*:\s*(?<SerialNO>\d*).*N\s*:[\s\u001bkp+-.]*(?<NetWeight>[0-9.]*).*tab\.(?<Uom>[a-zA-Z]{1,2}).*G\s*:[\s\u001bkp+-.]*(?<GrossWeight>[0-9.]*).*T\s*:[\s\u001bkp+-.]*(?<Tare>[0-9.]*)";
-        private string netWeightPattern = @"N\s*:[\s\u001bkp+-.]*(?<NetWeight>[0-9.]*)";
+        private string mainPattern = @"Date\s*(?<DATE>[0-9]{1,2}.[0-9]{1,2}.[0-9]{4}) *Time\s*(?<TIME>[0-9]{1,2}:[0-9]{1,2}:[0-9]{1,2}).*Serialno\s*:\s*(?<SerialNO>\d*).*N\s*:[\s\u001bkp+,.]*(?<minus>-?)[\s\u001bkp+,.]*(?<NetWeight>[0-9.]*).*tab\.(?<Uom>[a-zA-Z]{1,2}).*G\s*:[\s\u001bkp+-.]*(?<GrossWeight>[0-9.]*).*T\s*:[\s\u001bkp+-.]*(?<Tare>[0-9.]*)";
+        private string netWeightPattern = @"N\s*:[\s\u001bkp+,.]*(?<minus>-?)[\s\u001bkp+,.]*(?<NetWeight>[0-9.]*)";
 
         private string settingsPattern = "";
 
@@ -126,6 +126,9 @@ namespace Precisa
                 WeightEvArgs evArgs = new WeightEvArgs();
 
                 evArgs.NetWeight = ParseString(netWeight);
+                // A minus before the net weight is taken in the "minus" group.
+                if (m.Groups["minus"].Value == "-")
+                    evArgs.NetWeight *= -1;
                 return evArgs;
             }
             return null;
@@ -160,6 +163,9 @@ namespace Precisa
 
                 evArgs.GrossWeight = ParseString(grossWeight);
                 evArgs.NetWeight = ParseString(netWeight);
+                // A minus before the net weight is taken in the "minus" group.
+                if (m.Groups["minus"].Value == "-")
+                    evArgs.NetWeight *= -1;
                 evArgs.TarWeight = ParseString(tarWeight);
                 evArgs.SerialNo = serialNo;
                 evArgs.UoM = Uom;

@@ -25,8 +25,8 @@ def printout():
     if kind == "ralverex":
         return "ST,%.2f,%.2f,%.2f,%s\r\n" % (n, t, g, unit)
     if kind == "precisa":
-        return ("Date %s Time %s Serialno : 1234567 N : + %.2f \x1btab.%s G : + %.2f \x1btab.%s "
-                "T : + %.2f \x1btab.%s.\x1bret." % (d("%d.%m.%Y"), d("%H:%M:%S"), n, unit, g, unit, t, unit))
+        return ("Date %s Time %s Serialno : 1234567 N : %s %.2f \x1btab.%s G : + %.2f \x1btab.%s "
+                "T : + %.2f \x1btab.%s.\x1bret." % (d("%d.%m.%Y"), d("%H:%M:%S"), "-+"[n >= 0], abs(n), unit, g, unit, t, unit))
     return ("Date %s\r\nTime %s\r\nGross %9.2f %s\r\nNet %9.2f %s\r\nTare %9.2f %s\r\nSNo. Terminal 4711\r\n"
             % (d("%d/%m/%Y"), d("%H:%M:%S"), g, unit, n, unit, t, unit))
 

@@ -54,8 +54,9 @@ namespace CylaLia.LabelPrintingProxy.WinService
             {
                 SingletonBaseClass<PrintingServiceLog>.Instance.Logger.Info("Initializing Service Execution");
                 // A Thread can be started only once, so a second call to JustMock or
-                // StartServiceExecution throws.
-                this.RequestCheckThread = new Thread(new ThreadStart(ProcessCheckThread));
+                // StartServiceExecution throws. It runs in the background, so a loop that ended
+                // without aborting it does not keep the process alive.
+                this.RequestCheckThread = new Thread(new ThreadStart(ProcessCheckThread)) { IsBackground = true };
                 watcher = new System.IO.FileSystemWatcher(RequestManager.ConfDirectoryPathIN) { EnableRaisingEvents = true };
                 watcher.Created += OnChanged;
             }
@@ -104,10 +105,18 @@ namespace CylaLia.LabelPrintingProxy.WinService
 
                 while (this.currentState == State.Running)
                 {
-                    if (RM.AreThereRequests)
+                    // A request that fails is logged and the loop goes on with the next one.
+                    try
                     {
-                        RM.ProcessRequest();
-                        SingletonBaseClass<PrintingServiceLog>.Instance.Logger.Trace(SingletonBaseClass<PrintingServiceLog>.Instance.PrepareTraceStatement("Creating a new thread for a request ", "New Request Thread"));
+                        if (RM.AreThereRequests)
+                        {
+                            RM.ProcessRequest();
+                            SingletonBaseClass<PrintingServiceLog>.Instance.Logger.Trace(SingletonBaseClass<PrintingServiceLog>.Instance.PrepareTraceStatement("Creating a new thread for a request ", "New Request Thread"));
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        SingletonBaseClass<PrintingServiceLog>.Instance.Logger.Error(SingletonBaseClass<PrintingServiceLog>.Instance.PrepareStatement(ex), "Label Service Error");
                     }
                     // A stop is noticed within about 500 ms plus the time of the current
                     // ProcessRequest.
@@ -153,10 +162,17 @@ namespace CylaLia.LabelPrintingProxy.WinService
             {
                 while (this.currentState == State.Running)
                 {
-                    if (RM.AreThereRequests)
+                    try
                     {
-                        RM.ProcessRequest();
-                        SingletonBaseClass<PrintingServiceLog>.Instance.Logger.Trace(SingletonBaseClass<PrintingServiceLog>.Instance.PrepareTraceStatement("Creating a new thread for a request ", "New Request Thread"));
+                        if (RM.AreThereRequests)
+                        {
+                            RM.ProcessRequest();
+                            SingletonBaseClass<PrintingServiceLog>.Instance.Logger.Trace(SingletonBaseClass<PrintingServiceLog>.Instance.PrepareTraceStatement("Creating a new thread for a request ", "New Request Thread"));
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        SingletonBaseClass<PrintingServiceLog>.Instance.Logger.Error(SingletonBaseClass<PrintingServiceLog>.Instance.PrepareStatement(ex), "Label Service Error");
                     }
                     Thread.Sleep(500);
                 }
@@ -201,6 +217,9 @@ namespace CylaLia.LabelPrintingProxy.WinService
                 // every 30 s, checked every 50 ms.
                 if (sw.Elapsed.TotalSeconds > refreshrate || NewRequest)
                 {
+                    // Cleared before the query, so a request signalled while it runs is queried on
+                    // the next pass.
+                    NewRequest = false;
                     try
                     {
                         RM.QueryRequests();
@@ -216,14 +235,12 @@ namespace CylaLia.LabelPrintingProxy.WinService
                     catch (Exception genericEx)
                     {
                         SingletonBaseClass<PrintingServiceLog>.Instance.Logger.Error(SingletonBaseClass<PrintingServiceLog>.Instance.PrepareStatement(genericEx), "Label Proxy Service Exception");
-                        // Other exceptions end this thread. ODBC and invalid-operation errors are
-                        // retried after the next interval.
-                        throw;
+                        // Like ODBC and invalid-operation errors, any other failure is retried
+                        // after the next interval.
                     }
 
                     // Runs after a caught failure too, so the interval always restarts from the
                     // last attempt.
-                    NewRequest = false;
                     sw.Stop();
                     sw.Reset();
                     sw.Start();

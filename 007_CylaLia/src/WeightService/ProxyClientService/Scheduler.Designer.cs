@@ -44,6 +44,7 @@ namespace CylaLia.WeightService.ProxyClientService
         private Thread labelProxyThread { get; set; }
         private Thread checkingThreadLabel;
         private CylaLia.WeightService.ProxyClient.ProxyClient proxy;
+        private System.Timers.Timer twoHourTimer;
 
         protected override void OnStart(string[] args)
         {
@@ -65,7 +66,7 @@ namespace CylaLia.WeightService.ProxyClientService
             labelProxyThread=new Thread(LabelServiceExecution.GetInstance().JustMock){Name="Service Executer"};
             labelProxyThread.Start();
 
-            var twoHourTimer = new System.Timers.Timer() {
+            twoHourTimer = new System.Timers.Timer() {
                 Interval = new TimeSpan(1, 0, 0).TotalMilliseconds
             };
 
@@ -82,13 +83,17 @@ namespace CylaLia.WeightService.ProxyClientService
         {
             try
             {
-                proxy.CloseExistingConnectionToWeightScales();
+                // The scales are closed last, so a failure there skips no other stop step, and
+                // after the checking thread, which would connect them again.
+                twoHourTimer?.Stop();
                 checkingThread?.Abort();
                 LabelServiceExecution.GetInstance().StopServiceExecution();
                 labelProxyThread.Join();
+                proxy.CloseExistingConnectionToWeightScales();
             }
             catch (Exception ex)
             {
+                CylaLia.WeightService.ProxyClient.ProxyClient.logger.Error(ex, ex.Message);
             }
 
         }
