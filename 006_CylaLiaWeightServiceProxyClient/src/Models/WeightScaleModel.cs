@@ -207,10 +207,9 @@ namespace CylaLia.WeightService.ProxyClient.Models
         public async void StartContRead(string queueElemID)
         {
             QueueElem elem = new QueueElem();
-            bool succes = false;
             while (status == Status.StabileWeightRead && queueElemID != elem?.ID)
             {
-                succes = requestQueue.TryPeek(out elem);
+                requestQueue.TryPeek(out elem);
             }
             if (!device.IsContiniousReadEnabled())
             {
@@ -224,10 +223,9 @@ namespace CylaLia.WeightService.ProxyClient.Models
         public async void Tare(string queueElemID)
         {
             QueueElem elem = new QueueElem();
-            bool succes = false;
             while (status == Status.StabileWeightRead && queueElemID != elem?.ID)
             {
-                succes = requestQueue.TryPeek(out elem);
+                requestQueue.TryPeek(out elem);
             }
             // If the loop ended while a stable read still runs, the tare is skipped but the queue
             // head is still dequeued.
@@ -241,10 +239,9 @@ namespace CylaLia.WeightService.ProxyClient.Models
         public async void Zero(string queueElemID)
         {
             QueueElem elem = new QueueElem();
-            bool succes = false;
             while (status == Status.StabileWeightRead && queueElemID != elem?.ID)
             {
-                succes = requestQueue.TryPeek(out elem);
+                requestQueue.TryPeek(out elem);
             }
             // As with Tare, zeroing is skipped while a stable read is still running.
             if (status != Status.StabileWeightRead)
@@ -297,10 +294,9 @@ namespace CylaLia.WeightService.ProxyClient.Models
         public async Task<WeightMeasurement> GetStabileWeight(string queueElemID)
         {
             QueueElem elem = new QueueElem();
-            bool succes = false;
             while (status == Status.StabileWeightRead && queueElemID != elem?.ID)
             {
-                succes = requestQueue.TryPeek(out elem);
+                requestQueue.TryPeek(out elem);
             }
             Status memstatus = status;
             status = Status.StabileWeightRead;
@@ -349,10 +345,9 @@ namespace CylaLia.WeightService.ProxyClient.Models
         public async void StopContRead(string queueElemID)
         {
             QueueElem elem = new QueueElem();
-            bool succes = false;
             while (status == Status.StabileWeightRead && queueElemID != elem?.ID)
             {
-                succes = requestQueue.TryPeek(out elem);
+                requestQueue.TryPeek(out elem);
             }
             // Stops the device only if it is reading, then sets status to None so later readings
             // are ignored.
