@@ -34,9 +34,9 @@ namespace CylaLia.WeightService.ProxyClient
             }
         }
 
-        public void SetDefaultSignalrImplementationType(SignarImplementationType type)
+        public void SetDefaultSignalrImplementationType(SignalrImplementationType type)
         {
-            defaultSignalrImplementataionType = type;
+            defaultSignalrImplementationType = type;
         }
 
         private readonly object SyncObject = new object();
@@ -56,8 +56,8 @@ namespace CylaLia.WeightService.ProxyClient
 
         private FileSystemWatcher _watcher;
 
-        private SignarImplementationType defaultSignalrImplementataionType;
-        public SignarImplementationType CurrentSignalrImplementationType
+        private SignalrImplementationType defaultSignalrImplementationType;
+        public SignalrImplementationType CurrentSignalrImplementationType
         {
             get;
             private set;
@@ -66,7 +66,7 @@ namespace CylaLia.WeightService.ProxyClient
         public bool ShouldPrintingHubConnect { get; private set; } = false;
         public bool ShouldWeightHubConnect { get; private set; } = false;
 
-        private async Task<SignarImplementationType> GetSignalRImplementationType()
+        private async Task<SignalrImplementationType> GetSignalRImplementationType()
         {
             logger.Log(LogLevel.Trace, "Start GetSignalRImplementationType " + configuration.WebAddress + "/Version");
 
@@ -92,17 +92,17 @@ namespace CylaLia.WeightService.ProxyClient
                     logger.Error(ex, ex.Message);
                 }
             }
-            logger.Log(LogLevel.Trace, $"Calling for version failed Returning  default value {defaultSignalrImplementataionType}");
-            return defaultSignalrImplementataionType;
+            logger.Log(LogLevel.Trace, $"Calling for version failed Returning  default value {defaultSignalrImplementationType}");
+            return defaultSignalrImplementationType;
         }
 
-        private async Task<SignarImplementationType?> CallForVersion()
+        private async Task<SignalrImplementationType?> CallForVersion()
         {
             // With no web address there is no hub to ask, so AspCore is returned at once and the
             // retry loop in the caller never runs.
             if (string.IsNullOrEmpty(configuration.WebAddress))
             {
-                return SignarImplementationType.AspCore;
+                return SignalrImplementationType.AspCore;
             }
             logger.Log(LogLevel.Trace, "Start GetSignalRImplementationType " + configuration.WebAddress + "/api/About/Version");
 
@@ -131,7 +131,7 @@ namespace CylaLia.WeightService.ProxyClient
             {
                 if (JsonConvert.DeserializeObject<oldAEVersion>(responseJson)._Major == 2)
                 {
-                    return SignarImplementationType.AspCore;
+                    return SignalrImplementationType.AspCore;
                 }
                 else
                 {
@@ -142,11 +142,11 @@ namespace CylaLia.WeightService.ProxyClient
             // fallthrough with no parsed version, selects AspCore.
             if (version?.Major >= 3)
             {
-                logger.Log(LogLevel.Trace, $"End GetSignalRImplementationType {SignarImplementationType.AspNetCore}");
-                return SignarImplementationType.AspNetCore;
+                logger.Log(LogLevel.Trace, $"End GetSignalRImplementationType {SignalrImplementationType.AspNetCore}");
+                return SignalrImplementationType.AspNetCore;
             }
-            logger.Log(LogLevel.Trace, $"End GetSignalRImplementationType {SignarImplementationType.AspCore}");
-            return SignarImplementationType.AspCore;
+            logger.Log(LogLevel.Trace, $"End GetSignalRImplementationType {SignalrImplementationType.AspCore}");
+            return SignalrImplementationType.AspCore;
         }
 
         public async Task Start()
@@ -263,7 +263,7 @@ namespace CylaLia.WeightService.ProxyClient
 
                 logger.Log(LogLevel.Info, "Start ConnectToHub :" + configuration.WebAddress);
                 configuration.WebAddress = configuration.WebAddress.StartsWith("http", StringComparison.CurrentCultureIgnoreCase) ? configuration.WebAddress : "http://" + configuration.WebAddress;
-                weightConnection = SignallConnectionFactory.Create(configuration.WebAddress,"WeightHub", CurrentSignalrImplementationType);
+                weightConnection = SignalrConnectionFactory.Create(configuration.WebAddress,"WeightHub", CurrentSignalrImplementationType);
 
                 // Each call creates a new connection and registers handlers on it; the previous
                 // connection object is replaced, not reused.
@@ -322,7 +322,7 @@ namespace CylaLia.WeightService.ProxyClient
                 logger.Log(LogLevel.Info, "Start ConnectToHub :" + configuration.WebAddress);
                 configuration.WebAddress = configuration.WebAddress.StartsWith("http", StringComparison.CurrentCultureIgnoreCase) ? configuration.WebAddress : "http://" + configuration.WebAddress;
 
-                printingSignalrConnection = SignallConnectionFactory.Create(configuration.WebAddress, "LabelHub", CurrentSignalrImplementationType);
+                printingSignalrConnection = SignalrConnectionFactory.Create(configuration.WebAddress, "LabelHub", CurrentSignalrImplementationType);
 
                 // Each hub method is registered under a lower-case and an upper-case first letter
                 // so either spelling the server uses reaches the same handler.

@@ -27,10 +27,10 @@ public class NewSignalRManager : ISignalrConnectionManager
     /// Must run before any On, Invoke, Start or IsConnected call, since those all use the
     /// connection built here.
     /// </summary>
-    internal void Initialize(string hsotUrl, string hubName)
+    internal void Initialize(string hostUrl, string hubName)
     {
         connection = new HubConnectionBuilder()
-             .WithUrl($"{hsotUrl}/{hubName}", options =>
+             .WithUrl($"{hostUrl}/{hubName}", options =>
                         {
                             options.HttpMessageHandlerFactory = msg =>
                             {

@@ -19,7 +19,7 @@ public class OldSignalRManager : ISignalrConnectionManager
     private readonly ILogger _logger;
 
     private HubConnection hubConnection;
-    private IHubProxy stockTickerHubProxy;
+    private IHubProxy hubProxy;
     /// <summary>
     /// The classic hub proxy matches event names ignoring case, so a name registered in a second
     /// spelling would run its handler twice; only the first registration is kept.
@@ -48,11 +48,11 @@ public class OldSignalRManager : ISignalrConnectionManager
     /// Must run before any other member; it creates the connection and the hub proxy that every On
     /// and Invoke goes through.
     /// </summary>
-    internal void Initialize(string hsotUrl, string hubName)
+    internal void Initialize(string hostUrl, string hubName)
     {
         HubName = hubName;
-        hubConnection = new HubConnection(hsotUrl);
-        stockTickerHubProxy = hubConnection.CreateHubProxy(hubName);
+        hubConnection = new HubConnection(hostUrl);
+        hubProxy = hubConnection.CreateHubProxy(hubName);
 
         hubConnection.Reconnected += Connection_Reconnected;
         hubConnection.Closed += Connection_Closed;
@@ -106,50 +106,50 @@ public class OldSignalRManager : ISignalrConnectionManager
     public void On<T1, T2>(string eventName, Action<T1, T2> onData)
     {
         if (!subscribedEvents.Add(eventName)) return;
-        stockTickerHubProxy.On(eventName, onData);
+        hubProxy.On(eventName, onData);
     }
 
     public void On<T1>(string eventName, Action<T1> onData)
     {
         if (!subscribedEvents.Add(eventName)) return;
-        stockTickerHubProxy.On(eventName, onData);
+        hubProxy.On(eventName, onData);
     }
 
     public void On(string eventName, Action onData)
     {
         if (!subscribedEvents.Add(eventName)) return;
-        stockTickerHubProxy.On(eventName, onData);
+        hubProxy.On(eventName, onData);
 
     }
 
     public void On<T1, T2, T3>(string eventName, Action<T1, T2, T3> onData)
     {
         if (!subscribedEvents.Add(eventName)) return;
-        stockTickerHubProxy.On(eventName, onData);
+        hubProxy.On(eventName, onData);
     }
     public Task Invoke(string methodName, object arg1)
     {
-        return stockTickerHubProxy.Invoke(methodName, arg1);
+        return hubProxy.Invoke(methodName, arg1);
     }
     public Task Invoke(string methodName, object arg1, object arg2)
     {
-        return stockTickerHubProxy.Invoke(methodName, arg1, arg2);
+        return hubProxy.Invoke(methodName, arg1, arg2);
     }
     public Task Invoke(string methodName, object arg1, object arg2, object arg3)
     {
-        return stockTickerHubProxy.Invoke(methodName, arg1, arg2, arg3);
+        return hubProxy.Invoke(methodName, arg1, arg2, arg3);
     }
     public Task Invoke(string methodName, object arg1, object arg2, object arg3, object arg4)
     {
-        return stockTickerHubProxy.Invoke(methodName, arg1, arg2, arg3, arg4);
+        return hubProxy.Invoke(methodName, arg1, arg2, arg3, arg4);
     }
     public Task Invoke(string methodName, object arg1, object arg2, object arg3, object arg4, object arg5)
     {
-        return stockTickerHubProxy.Invoke(methodName, arg1, arg2, arg3, arg4, arg5);
+        return hubProxy.Invoke(methodName, arg1, arg2, arg3, arg4, arg5);
     }
     public Task<T> Invoke<T>(string methodName)
     {
-        return stockTickerHubProxy.Invoke<T>(methodName);
+        return hubProxy.Invoke<T>(methodName);
     }
 
     public Task Start()

@@ -3,7 +3,7 @@ namespace CylaLia.WeightService.ProxyClient.SignalrImplementation
     /// <summary>
     /// Selects which SignalR client library backs a connection.
     /// </summary>
-    public enum SignarImplementationType
+    public enum SignalrImplementationType
     {
         AspNetCore,
         AspCore

@@ -4,13 +4,13 @@ namespace CylaLia.WeightService.ProxyClient.SignalrImplementation;
 /// <summary>
 /// Picks the SignalR client for the configured implementation type.
 /// </summary>
-public class SignallConnectionFactory
+public class SignalrConnectionFactory
 {
-    public static ISignalrConnectionManager Create(string configurationWebAddress, string HubName,SignarImplementationType signalrImplementationType)
+    public static ISignalrConnectionManager Create(string configurationWebAddress, string HubName,SignalrImplementationType signalrImplementationType)
     {
         // Only AspNetCore gets the Core client; every other value falls back to the classic
         // ASP.NET client.
-        if (signalrImplementationType == SignarImplementationType.AspNetCore)
+        if (signalrImplementationType == SignalrImplementationType.AspNetCore)
             return CreateAspNetCoreSignalR(configurationWebAddress,HubName);
         return CreateAspCoreSignalr(configurationWebAddress, HubName);
     }
