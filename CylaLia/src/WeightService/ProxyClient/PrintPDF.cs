@@ -49,9 +49,8 @@ namespace CylaLia.WeightService.ProxyClient
                 List<IDriverProperty> ds = driver.DriverSettings;
                 List<IDriverProperty> nds = new List<IDriverProperty>();
 
-                foreach (var _p in ds)
+                foreach (var p in ds)
                 {
-                    var p = _p;
                     // Parameter names match driver settings case-insensitively; settings with no
                     // matching parameter are passed on unchanged.
                     var _param = selectedPrinter.parameters.FirstOrDefault(x => x.Name.Equals(p.ParameterName, StringComparison.CurrentCultureIgnoreCase));

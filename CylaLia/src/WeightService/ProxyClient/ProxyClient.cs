@@ -476,7 +476,7 @@ namespace CylaLia.WeightService.ProxyClient
 
             logger.Log(LogLevel.Info, $"Notification with {templateIds.Count} templates");
 
-            var j = CylaLia.LabelPrintingProxy.API.Managers.File_Manager.RequestManager.ConfDirectoryReports;
+            var reportsDirectory = CylaLia.LabelPrintingProxy.API.Managers.File_Manager.RequestManager.ConfDirectoryReports;
 
             string baseApiAddress = templateIds[0];
             string http = "http://";
@@ -489,7 +489,7 @@ namespace CylaLia.WeightService.ProxyClient
             // The base address is removed from the caller's list before download, so the list
             // passed in is changed.
             templateIds.RemoveAt(0);
-            DownloadFiles(templateIds, j, baseApiAddress);
+            DownloadFiles(templateIds, reportsDirectory, baseApiAddress);
         }
 
 
@@ -589,11 +589,11 @@ namespace CylaLia.WeightService.ProxyClient
                 // code and copy count used in the file names; an empty list throws and is logged.
                 var runParameter = CylaLia.LabelPrintingProxy.API.Utilities.Deserializer.XmlDeserializeFromString<CylaLia.LabelPrinting.Drivers.RunParameters>(xmlRunParameters[0]);
                 var runParameterFilePath = path + string.Format("\\{0}_{1}_{2}_Run.da1", runParameter.RequestId, runParameter.TemplateCode, runParameter.NoOfCopies);
-                var reportoFilePath = path + string.Format("\\{0}_{1}_{2}_Rep.dat", runParameter.RequestId, runParameter.TemplateCode, runParameter.NoOfCopies);
+                var reportFilePath = path + string.Format("\\{0}_{1}_{2}_Rep.dat", runParameter.RequestId, runParameter.TemplateCode, runParameter.NoOfCopies);
                 var processedResultPath = CylaLia.LabelPrintingProxy.API.Managers.File_Manager.RequestManager.ConfDirectoryPathOUT + string.Format("\\{0}_{1}_{2}_Run.da1", runParameter.RequestId, runParameter.TemplateCode, runParameter.NoOfCopies);
                 // Request id and template code come from the message, so the built paths are
                 // checked to stay inside the IN directory before anything is written.
-                if (!IsInsideDirectory(path, runParameterFilePath) || !IsInsideDirectory(path, reportoFilePath))
+                if (!IsInsideDirectory(path, runParameterFilePath) || !IsInsideDirectory(path, reportFilePath))
                 {
                     logger.Error($"OnPrint request {runParameter.RequestId} resolves outside of directory {path}");
                     return;
@@ -612,7 +612,7 @@ namespace CylaLia.WeightService.ProxyClient
                 // named by request id and time.
                 if (xmlReport.Count <= 1)
                 {
-                    File.WriteAllLines(reportoFilePath, xmlReport);
+                    File.WriteAllLines(reportFilePath, xmlReport);
                 }
                 else
                 {
@@ -628,7 +628,7 @@ namespace CylaLia.WeightService.ProxyClient
                         return;
                     }
 
-                    File.WriteAllLines(reportoFilePath, reportHeaderLines);
+                    File.WriteAllLines(reportFilePath, reportHeaderLines);
                     File.WriteAllLines(reportDetailsFilePath, xmlReport);
                     
                 }
@@ -674,7 +674,7 @@ namespace CylaLia.WeightService.ProxyClient
             return pS.Value;
         }
 
-        private PrinterModel GeDeviceByDeviceCode(string device)
+        private PrinterModel GetDeviceByDeviceCode(string device)
         {
             return configuration.Printers.Where(k => k.Name.Equals(device, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
         }
@@ -705,7 +705,7 @@ namespace CylaLia.WeightService.ProxyClient
 
                         // A device code not found in configuration gives a null printer model to
                         // the printer call.
-                        PrinterModel printerModel = GeDeviceByDeviceCode(printerId);
+                        PrinterModel printerModel = GetDeviceByDeviceCode(printerId);
                         print.ExecPrintPDFPrinter(printerModel, downloadFilePath);
 
                         logger.Log(LogLevel.Info, $"NotifyToPrintPDF succesfull " + fileName);

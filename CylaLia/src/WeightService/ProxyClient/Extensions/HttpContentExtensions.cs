@@ -21,7 +21,7 @@ namespace CylaLia.WeightService.ProxyClient.Extensions
                 fileStream = new FileStream(pathname, FileMode.Create, FileAccess.Write, FileShare.None);
                 // The stream is closed when the copy finishes, whether it succeeded or failed; a
                 // failed or cancelled copy then fails the returned task as well.
-                return ((Task)content.CopyToAsync(fileStream)).ContinueWith((copyTask) =>
+                return content.CopyToAsync(fileStream).ContinueWith((copyTask) =>
                 {
                     fileStream.Close();
                     copyTask.GetAwaiter().GetResult();

@@ -31,8 +31,8 @@ public class WeightManager
             while (enumerator.MoveNext())
             {
                 WeightScaleModel scale = enumerator.Current;
-                var selectedTypeNameInDropdown = driverList.Where(p => p.WeightScaleInfoAttribute.WeightScaleComponentFullName == scale.parameters.Where(t => t.Name == "Driver").First().Value).First();
-                Type driverType = selectedTypeNameInDropdown.GetType();
+                var driver = driverList.Where(p => p.WeightScaleInfoAttribute.WeightScaleComponentFullName == scale.parameters.Where(t => t.Name == "Driver").First().Value).First();
+                Type driverType = driver.GetType();
                 // A fresh device instance is created from the driver's type, not the listed driver
                 // object.
                 scale.device = WeightScaleHelper.Initialize(driverType);

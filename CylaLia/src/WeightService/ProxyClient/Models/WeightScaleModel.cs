@@ -257,9 +257,9 @@ namespace CylaLia.WeightService.ProxyClient.Models
         {
             CustomWeightScaleSettings setting = new CustomWeightScaleSettings();
 
-            foreach (WeightScaleSetting var in parameters)
+            foreach (WeightScaleSetting parameter in parameters)
             {
-                setting.Parameters.Add(new CustomWeightScaleSetting() { Scope = SettingScope.WeightScale, Name = var.Name, Value = var.Value });
+                setting.Parameters.Add(new CustomWeightScaleSetting() { Scope = SettingScope.WeightScale, Name = parameter.Name, Value = parameter.Value });
             }
 
             return setting;
