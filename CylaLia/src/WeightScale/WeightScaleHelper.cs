@@ -20,12 +20,12 @@ namespace Cylalia.WeightScale
         {            
             var pluginRoot = Path.Combine(Environment.CurrentDirectory, "WeightScaleLib");
             var assemblyList = new List<Assembly>();
-            if (!Directory.Exists(pluginRoot.ToString()))
+            if (!Directory.Exists(pluginRoot))
             { 
                 // Used only when the working directory has no plug-in folder: falls back to the
                 // folder of the entry assembly's main module.
                 pluginRoot = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().GetModules()[0].FullyQualifiedName), "WeightScaleLib");
-                if (!Directory.Exists(pluginRoot.ToString()))
+                if (!Directory.Exists(pluginRoot))
                 {
                     // No plug-in folder in either place yields an empty list, not an exception.
                     return new List<Assembly>();
@@ -33,7 +33,7 @@ namespace Cylalia.WeightScale
                 assemblyList = new List<Assembly>();
                 // Each DLL is loaded on its own so one unloadable file is logged and skipped
                 // without stopping the rest.
-                foreach (var item in (Directory.GetFiles(pluginRoot.ToString(), "*.dll")))
+                foreach (var item in (Directory.GetFiles(pluginRoot, "*.dll")))
                 {
                     try
                     {
@@ -49,7 +49,7 @@ namespace Cylalia.WeightScale
             }
             else
             {
-                foreach (var item in (Directory.GetFiles(pluginRoot.ToString(), "*.dll")))
+                foreach (var item in (Directory.GetFiles(pluginRoot, "*.dll")))
                 {
                     try
                     {

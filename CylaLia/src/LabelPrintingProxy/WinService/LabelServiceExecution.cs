@@ -196,9 +196,9 @@ namespace CylaLia.LabelPrintingProxy.WinService
             }
         }
 
-        private void pipeServer_PipeMessage(string Reply)
+        private void SignalNewRequest(string path)
         {
-            // The reply text is ignored; the flag makes the check thread query on its next 50 ms
+            // The path is ignored; the flag makes the check thread query on its next 50 ms
             // pass.
             NewRequest = true;
         }
@@ -270,7 +270,7 @@ namespace CylaLia.LabelPrintingProxy.WinService
         private void OnChanged(object source, System.IO.FileSystemEventArgs e)
         {
             String data = e.FullPath;
-            pipeServer_PipeMessage(data);
+            SignalNewRequest(data);
         }
     }
 }

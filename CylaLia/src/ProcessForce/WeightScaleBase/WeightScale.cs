@@ -180,9 +180,9 @@ namespace CylaLia.ProcessForce.WeightScaleBase
             try
             {
                 this.logger.Trace("Start GetDefaultSettings");
-                var defaultParmeter = InternalGetDefaultSettings();
+                var defaultParameter = InternalGetDefaultSettings();
                 this.logger.Trace("End GetDefaultSettings");
-                if (defaultParmeter != null) return defaultParmeter;
+                if (defaultParameter != null) return defaultParameter;
                 else return new CustomWeightScaleSettings();
             }
 

@@ -44,7 +44,7 @@ namespace CylaLia.WeightService.ProxyClientService
         private Thread labelProxyThread { get; set; }
         private Thread checkingThreadLabel;
         private CylaLia.WeightService.ProxyClient.ProxyClient proxy;
-        private System.Timers.Timer twoHourTimer;
+        private System.Timers.Timer cleanupTimer;
 
         protected override void OnStart(string[] args)
         {
@@ -66,12 +66,12 @@ namespace CylaLia.WeightService.ProxyClientService
             labelProxyThread=new Thread(LabelServiceExecution.GetInstance().JustMock){Name="Service Executer"};
             labelProxyThread.Start();
 
-            twoHourTimer = new System.Timers.Timer() {
+            cleanupTimer = new System.Timers.Timer() {
                 Interval = new TimeSpan(1, 0, 0).TotalMilliseconds
             };
 
-            twoHourTimer.Elapsed += new System.Timers.ElapsedEventHandler(timer_Elapsed);
-            twoHourTimer.Start();
+            cleanupTimer.Elapsed += new System.Timers.ElapsedEventHandler(timer_Elapsed);
+            cleanupTimer.Start();
         }
 
         private void timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
@@ -85,7 +85,7 @@ namespace CylaLia.WeightService.ProxyClientService
             {
                 // The scales are closed last, so a failure there skips no other stop step, and
                 // after the checking thread, which would connect them again.
-                twoHourTimer?.Stop();
+                cleanupTimer?.Stop();
                 checkingThread?.Abort();
                 LabelServiceExecution.GetInstance().StopServiceExecution();
                 labelProxyThread.Join();

@@ -9,7 +9,7 @@ namespace CylaLia.LabelPrintingProxy.Core.tools
         /// <summary>
         /// Each entry holds name, port, driver and network flag, in that order.
         /// </summary>
-        public static List<string[]> GetInstalledPritnersInfo()
+        public static List<string[]> GetInstalledPrintersInfo()
         {
             string[] collectData;
             List<string[]> dataCollection = new List<string[]>();

@@ -13,7 +13,7 @@ namespace CylaLia.LabelPrintingProxy.Core.tools
         public List<KeyValuePair<string, string>> GetInfo()
         {
             List<KeyValuePair<string, string>> result = new List<KeyValuePair<string, string>>();
-            string[][] allPrinters = SystemPrinterSettings.GetInstalledPritnersInfo().ToArray();            
+            string[][] allPrinters = SystemPrinterSettings.GetInstalledPrintersInfo().ToArray();            
 
             for (int i = 0; i < allPrinters.Length; i++)
             {
@@ -32,10 +32,10 @@ namespace CylaLia.LabelPrintingProxy.Core.tools
         /// </summary>
         public void InitializeSystemPrinters()
         {
-            List<KeyValuePair<string, string>> result =  WrapSomeMethod().Result;
+            List<KeyValuePair<string, string>> result =  GetInfoAsync().Result;
             Printers = result;            
         }
-        private async Task<List<KeyValuePair<string, string>>> WrapSomeMethod()
+        private async Task<List<KeyValuePair<string, string>>> GetInfoAsync()
         {
             // Runs on a pool thread and skips the captured context, so the blocking .Result above
             // cannot deadlock on a UI context.
