@@ -240,64 +240,64 @@ namespace AveryWeigh_Tronix
 
 
 
-            var defautlSettings = new CustomWeightScaleSettings();
-            defautlSettings.Parameters.Add(
+            var defaultSettings = new CustomWeightScaleSettings();
+            defaultSettings.Parameters.Add(
                 new CustomWeightScaleSetting()
                 {
                     Name = "Port",
                     Scope = SettingScope.Global,
                     Value = "COM7"
                 });
-            defautlSettings.Parameters.Add(
+            defaultSettings.Parameters.Add(
                 new CustomWeightScaleSetting()
                 {
                     Name = "Parity",
                     Scope = SettingScope.Global,
                     Value = "None"
                 });
-            defautlSettings.Parameters.Add(
+            defaultSettings.Parameters.Add(
                 new CustomWeightScaleSetting()
                 {
                     Name = "Baud rate",
                     Scope = SettingScope.Global,
                     Value = "9600"
                 });
-            defautlSettings.Parameters.Add(
+            defaultSettings.Parameters.Add(
                 new CustomWeightScaleSetting()
                 {
                     Name = "Handshake",
                     Scope = SettingScope.Global,
                     Value = "None"
                 });
-            defautlSettings.Parameters.Add(
+            defaultSettings.Parameters.Add(
                 new CustomWeightScaleSetting()
                 {
                     Name = "Data bits",
                     Scope = SettingScope.Global,
                     Value = "8"
                 });
-            defautlSettings.Parameters.Add(
+            defaultSettings.Parameters.Add(
                 new CustomWeightScaleSetting()
                 {
                     Name = "Stop bits",
                     Scope = SettingScope.Global,
                     Value = "1"
                 });
-            defautlSettings.Parameters.Add(
+            defaultSettings.Parameters.Add(
                 new CustomWeightScaleSetting()
                 {
                     Name = "Regular Expression",
                     Scope = SettingScope.Global,
                     Value = mainPattern
                 });
-            defautlSettings.Parameters.Add(
+            defaultSettings.Parameters.Add(
               new CustomWeightScaleSetting()
               {
                   Name = "Serial Number",
                   Scope = SettingScope.Global,
                   Value = ""
               });
-            return defautlSettings;
+            return defaultSettings;
         }
 
         protected override string InternalGetDeviceId()

@@ -40,9 +40,9 @@ namespace CrystalDriver
         private void InitializeProperties()
         {
 
-            var ypesList = new List<KeyValuePair<string, string>>();
-            ypesList.Add(new KeyValuePair<string, string>("0", "False"));
-            ypesList.Add(new KeyValuePair<string, string>("1", "True"));
+            var yesNoList = new List<KeyValuePair<string, string>>();
+            yesNoList.Add(new KeyValuePair<string, string>("0", "False"));
+            yesNoList.Add(new KeyValuePair<string, string>("1", "True"));
 
             // Value 1 matches the "1" key in the list, so new instances save a PDF of each copy by
             // default.
@@ -54,7 +54,7 @@ namespace CrystalDriver
                 ValueType = typeof(int),
                 Value = 1,
                 ItemSourceType = typeof(List<KeyValuePair<string, string>>),
-                ItemSourceValue = ypesList
+                ItemSourceValue = yesNoList
             });
 
             DriverSettings.Add(new DriverProperty
@@ -111,10 +111,10 @@ namespace CrystalDriver
             logger.Trace("ReportName from Report model: " + report.ReportName);
             logger.Trace("ReportFile from Report File: " + report.ReportFile?.ToString());
 
-            String company, sqlSserver, sqlUseName, sqlPassword, NDBName;
+            String company, sqlServer, sqlUserName, sqlPassword, NDBName;
             parameterDict.TryGetValue("databaseName", out company);
-            parameterDict.TryGetValue("serverName", out sqlSserver);
-            parameterDict.TryGetValue("userName", out sqlUseName);
+            parameterDict.TryGetValue("serverName", out sqlServer);
+            parameterDict.TryGetValue("userName", out sqlUserName);
             parameterDict.TryGetValue("password", out sqlPassword);
             parameterDict.TryGetValue("NDBName", out NDBName);
 
@@ -123,27 +123,27 @@ namespace CrystalDriver
                 // When no NDBName entry is given, a server value of the form "ndb@server" carries
                 // it: for "NDB1@SQL01" NDBName becomes "NDB1" and the server "SQL01". An "@" at
                 // index 0 is not split, and a missing serverName entry throws here.
-                int cdb_i = sqlSserver.IndexOf("@");
+                int cdb_i = sqlServer.IndexOf("@");
                 if (cdb_i > 0)
                 {
-                    NDBName = sqlSserver.Substring(0, cdb_i);
-                    sqlSserver = sqlSserver.Substring(cdb_i + 1);
+                    NDBName = sqlServer.Substring(0, cdb_i);
+                    sqlServer = sqlServer.Substring(cdb_i + 1);
                     logger.Trace("Detected NDB");
                 }
             }
 
-            var blobConection = new BlobManager2.Conf
+            var blobConnection = new BlobManager2.Conf
             {
                 Company = company,
-                SQLServer = sqlSserver,
-                SQLUserName = sqlUseName,
+                SQLServer = sqlServer,
+                SQLUserName = sqlUserName,
                 SQLPassword = sqlPassword,
                 NDBName = NDBName
             };
 
             // The document returned here is closed and disposed by PrintDocument once printing
             // ends.
-            CrystalDecisions.CrystalReports.Engine.ReportDocument rm = BlobManager2.GetReportDocument(ref blobData, blobConection, repParameters);
+            CrystalDecisions.CrystalReports.Engine.ReportDocument rm = BlobManager2.GetReportDocument(ref blobData, blobConnection, repParameters);
             try { 
                 logger.Trace("Print document");
 
@@ -157,13 +157,13 @@ namespace CrystalDriver
             SAPbobsCOM.CompanyService companyService, 
             string company, 
             string sqlServer, 
-            string sqlUseName,
+            string sqlUserName,
             string sqlPassword,
             string NDBName,
             string reportType = "INV20002")
         {
             logger.Trace(string.Format("Start getting Report from SAP: {0} ", reportType));
-            var testResult = BlobManager2.GetReportToTest(companyService, company, sqlServer, sqlUseName, sqlPassword, NDBName, reportType);
+            var testResult = BlobManager2.GetReportToTest(companyService, company, sqlServer, sqlUserName, sqlPassword, NDBName, reportType);
             logger.Trace(string.Format("End getting Report from SAP: {0}, filename {1} ", reportType, testResult.fileName));
             try { 
                 logger.Trace("Print test report document");
@@ -236,9 +236,9 @@ namespace CrystalDriver
 
                 // A copy count of zero is treated as one, so every call prints at least once; a
                 // negative count gives no iterations.
-                int noOfCoppies = parameters.NoOfCopies == 0 ? 1 : parameters.NoOfCopies;
+                int noOfCopies = parameters.NoOfCopies == 0 ? 1 : parameters.NoOfCopies;
 
-                logger.Trace("Number of copies: " + noOfCoppies.ToString());
+                logger.Trace("Number of copies: " + noOfCopies.ToString());
 
                 IDriverProperty saveAsPdfSetting = (from c in driverSettings
                                                     where c.ParameterName == "SaveAsPdf"
@@ -264,17 +264,17 @@ namespace CrystalDriver
                     outPutPathPDF = GetOutPutPathPDF();
                 }
 
-                for (int i = 0; i < noOfCoppies; i++)
+                for (int i = 0; i < noOfCopies; i++)
                 {
                     // A print failure is recorded as error code 1 and the loop goes on, so the PDF
                     // export for this copy and all later copies are still attempted.
                     try
                     {
-                        logger.Trace(string.Format("Use Report Manager to print a document.", new object[0]));
+                        logger.Trace("Use Report Manager to print a document.");
                         // The page or label number passed is StartFrom + i + 1, so with StartFrom
                         // 0 and three copies the calls receive 1, 2 and 3.
                         ReportManager.PrintReportDocument(rm, parameters, string.Empty, parameters.StartFrom + i + 1);
-                        logger.Trace(string.Format("Print succeeded.", new object[0]));
+                        logger.Trace("Print succeeded.");
 
 
                     }
@@ -283,7 +283,7 @@ namespace CrystalDriver
                         // Single quotes in the message are replaced before it is stored in the
                         // result; the log line below keeps the raw message.
                         string message = printEx.Message.Replace("'", "//");
-                        printResult.AddError((int)1, message);
+                        printResult.AddError(1, message);
 
                         logger.Error("Error Spotted. Message = " + printEx.Message);
                         if (printEx.InnerException != null)
@@ -319,7 +319,7 @@ namespace CrystalDriver
                     }
                     catch (Exception exGlobalSettings)
                     {
-                        printResult.AddError((int)2, exGlobalSettings.Message);
+                        printResult.AddError(2, exGlobalSettings.Message);
                         logger.Error("Error Spotted. Message = " + exGlobalSettings.Message + Environment.NewLine);
                     }
 
@@ -328,7 +328,7 @@ namespace CrystalDriver
             }
             catch (Exception exGeneral)
             {
-                printResult.AddError((int)3, exGeneral.Message);
+                printResult.AddError(3, exGeneral.Message);
                 logger.Error("Error spotted. Message: " + exGeneral.Message + Environment.NewLine);
             }
             finally
@@ -367,9 +367,9 @@ namespace CrystalDriver
                 logger.Trace("ReportName from Report model: " + report.ReportName);
                 logger.Trace("ReportFile from Report File: " + report.ReportFile?.ToString());
                 logger.Trace("Blobdata: " + blobData);
-                int noOfCoppies = parameters.NoOfCopies == 0 ? 1 : parameters.NoOfCopies;
+                int noOfCopies = parameters.NoOfCopies == 0 ? 1 : parameters.NoOfCopies;
 
-                logger.Trace("Number of copies: " + noOfCoppies.ToString());
+                logger.Trace("Number of copies: " + noOfCopies.ToString());
 
                 IDriverProperty saveAsPdfSetting = (from c in driverSettings
                                                     where c.ParameterName == "SaveAsPdf"
@@ -395,22 +395,22 @@ namespace CrystalDriver
                 // in either step stops the call before any copy is printed.
                 rm.Load(blobData);
 
-                for (int i = 0; i < noOfCoppies; i++)
+                for (int i = 0; i < noOfCopies; i++)
                 {
                     try
                     {
-                        logger.Trace(string.Format("Use Report Manager to print a document.", new object[0]));
+                        logger.Trace("Use Report Manager to print a document.");
                         // The same layout text goes to the print call as well as the loaded
                         // document.
                         if (ReportManager.PrintReportDocument(rm, parameters, blobData, parameters.StartFrom + i + 1))
-                            logger.Trace(string.Format("Print succeeded.", new object[0]));
+                            logger.Trace("Print succeeded.");
                         else
-                            logger.Trace(string.Format("Print unsucceeded.", new object[0]));
+                            logger.Trace("Print unsucceeded.");
 
                     }
                     catch (Exception printEx)
                     {
-                        printResult.AddError((int)1, printEx.Message);
+                        printResult.AddError(1, printEx.Message);
 
                         logger.Error("Error Spotted. Message = " + printEx.Message);
                         if (printEx.InnerException != null)
@@ -436,7 +436,7 @@ namespace CrystalDriver
                     }
                     catch (Exception exGlobalSettings)
                     {
-                        printResult.AddError((int)2, exGlobalSettings.Message);
+                        printResult.AddError(2, exGlobalSettings.Message);
                         logger.Error("Error Spotted. Message = " + exGlobalSettings.Message + Environment.NewLine);
                     }
 
@@ -445,7 +445,7 @@ namespace CrystalDriver
             }
             catch (Exception exGeneral)
             {
-                printResult.AddError((int)3, exGeneral.Message);
+                printResult.AddError(3, exGeneral.Message);
                 logger.Error("Error spotted. Message: " + exGeneral.Message + Environment.NewLine);
             }
             finally

@@ -58,10 +58,10 @@ namespace PDFDriver
             try
             {
                 string pdfFile = Encoding.ASCII.GetString(report.ReportFile);
-                int noOfCoppies = parameters.NoOfCopies == 0 ? 1 : parameters.NoOfCopies;
-                logger.Trace(string.Format("Print {0} on {1}, copies {2}", pdfFile, parameters.PrinterCode, noOfCoppies));
+                int noOfCopies = parameters.NoOfCopies == 0 ? 1 : parameters.NoOfCopies;
+                logger.Trace(string.Format("Print {0} on {1}, copies {2}", pdfFile, parameters.PrinterCode, noOfCopies));
 
-                ProcessStartInfo info = new ProcessStartInfo("lp", string.Format("-d \"{0}\" -n {1} \"{2}\"", parameters.PrinterCode, noOfCoppies, pdfFile));
+                ProcessStartInfo info = new ProcessStartInfo("lp", string.Format("-d \"{0}\" -n {1} \"{2}\"", parameters.PrinterCode, noOfCopies, pdfFile));
                 info.UseShellExecute = false;
                 info.CreateNoWindow = true;
                 info.RedirectStandardOutput = true;

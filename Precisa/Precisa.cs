@@ -84,7 +84,7 @@ namespace Precisa
                 int ix = b.IndexOf(End);
                 if (ix > 0)
                 {
-                    str = b.Substring(0, ix); ;
+                    str = b.Substring(0, ix);
                     sb = new StringBuilder(b.Substring(ix + End.Length));
                 }
 
@@ -118,7 +118,7 @@ namespace Precisa
 
         private WeightEvArgs ParseAnyNetWeightData(string data)
         {
-            Match m = RegexNeWeightEngine.Match(data);
+            Match m = RegexNetWeightEngine.Match(data);
             if (m.Success)
             {
                 string netWeight = m.Groups["NetWeight"].Value;
@@ -134,7 +134,7 @@ namespace Precisa
             return null;
         }
         private Regex RegexEngine;
-        private Regex RegexNeWeightEngine;
+        private Regex RegexNetWeightEngine;
         private Regex NetUniversal;
         private Match regexMatch;
 
@@ -405,7 +405,7 @@ namespace Precisa
                     // The net-weight fallback depends on the configured pattern. With the default
                     // pattern it uses netWeightPattern. With any other pattern it uses a looser
                     // expression that allows letters and a sign before the number.
-                    RegexNeWeightEngine = settingsPattern == mainPattern ? new Regex(netWeightPattern) : new Regex(@".*N\s*:\s*[a-zA-Z]*\s*[-+]?\s*[a-zA-Z]*\s*(?<NetWeight>[0-9.]*)\s*(?<Uom>[a-zA-Z]{1,2}).*");
+                    RegexNetWeightEngine = settingsPattern == mainPattern ? new Regex(netWeightPattern) : new Regex(@".*N\s*:\s*[a-zA-Z]*\s*[-+]?\s*[a-zA-Z]*\s*(?<NetWeight>[0-9.]*)\s*(?<Uom>[a-zA-Z]{1,2}).*");
                     NetUniversal = new Regex("N.*;[kp+-.]*(?<NetWeight>[0-9]+\\.[0-9]+)");
                     return new Result();
                 }
