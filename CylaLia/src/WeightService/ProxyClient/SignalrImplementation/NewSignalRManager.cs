@@ -18,9 +18,9 @@ public class NewSignalRManager : ISignalrConnectionManager
     private readonly ILogger _logger;
     public event Func<Exception, Task> Closed;
     public event Func<string, Task> Reconnected;
-    public NewSignalRManager(ILogger getLogger)
+    public NewSignalRManager(ILogger logger)
     {
-        _logger = getLogger;
+        _logger = logger;
     }
 
     /// <summary>
