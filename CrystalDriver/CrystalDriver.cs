@@ -80,12 +80,7 @@ namespace CrystalDriver
 
         public PrintResult Print(Report report, RunParameters parameters)
         {
-            try
-            {
-                return PrintDocument(report, parameters);
-            } finally
-            {
-            }
+            return PrintDocument(report, parameters);
         }
 
 
@@ -144,13 +139,9 @@ namespace CrystalDriver
             // The document returned here is closed and disposed by PrintDocument once printing
             // ends.
             CrystalDecisions.CrystalReports.Engine.ReportDocument rm = BlobManager2.GetReportDocument(ref blobData, blobConnection, repParameters);
-            try { 
-                logger.Trace("Print document");
+            logger.Trace("Print document");
 
-                return PrintDocument(rm, parameters);
-            } finally
-            {
-            }
+            return PrintDocument(rm, parameters);
         }
         public PrintResult PrintTestReport(
             string printer, 
@@ -165,13 +156,9 @@ namespace CrystalDriver
             logger.Trace(string.Format("Start getting Report from SAP: {0} ", reportType));
             var testResult = BlobManager2.GetReportToTest(companyService, company, sqlServer, sqlUserName, sqlPassword, NDBName, reportType);
             logger.Trace(string.Format("End getting Report from SAP: {0}, filename {1} ", reportType, testResult.fileName));
-            try { 
-                logger.Trace("Print test report document");
-                // Only the printer code is set, so the copy count is 0 and one copy is printed.
-                return PrintDocument(testResult.doc, new RunParameters { PrinterCode = printer });
-            } finally
-            {
-            }
+            logger.Trace("Print test report document");
+            // Only the printer code is set, so the copy count is 0 and one copy is printed.
+            return PrintDocument(testResult.doc, new RunParameters { PrinterCode = printer });
         }
 
 

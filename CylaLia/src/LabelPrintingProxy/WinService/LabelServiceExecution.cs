@@ -269,8 +269,7 @@ namespace CylaLia.LabelPrintingProxy.WinService
 
         private void OnChanged(object source, System.IO.FileSystemEventArgs e)
         {
-            String data = e.FullPath;
-            SignalNewRequest(data);
+            SignalNewRequest(e.FullPath);
         }
     }
 }

@@ -263,7 +263,6 @@ namespace CylaLia.ProcessForce.WeightScaleBase
         /// </summary>
         bool ValidateSettings(CustomWeightScaleSettings settings)
         {
-            IsDifferentSetting(settings);
             return SettingsIsNull() || IsDifferentSetting(settings);
         }
         public bool IsInitialized()
