@@ -14,7 +14,7 @@ namespace CylaLia.LabelPrintingProxy.Core
     /// </summary>
     public class PrintingServiceLog : SingletonBaseClass<PrintingServiceLog>
     {
-        #region Propeties
+        #region Properties
         //property that return LoggingConfiguration
         public LoggingConfiguration GetConfiguration
         {
